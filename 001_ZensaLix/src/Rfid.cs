@@ -3,29 +3,6 @@ using System;
 namespace ZensaLix
 {
 	/// <summary>
-	/// Different tag types supported by the reader
-	/// </summary>
-	public enum TagType
-	{
-		/// <summary>
-		/// Tag type is not known yet
-		/// </summary>
-		TagUnknown,
-		/// <summary>
-		/// This tag is an ISO/IEC 14443 A Type A tag
-		/// </summary>
-		TagTypeA,
-		/// <summary>
-		/// This tag is an ISO/IEC 14443 A Type B tag
-		/// </summary>
-		TagTypeB,
-		/// <summary>
-		/// This tag is an ISO/IEC 15693 tag
-		/// </summary>
-		TagTypeISO15693
-	}
-
-	/// <summary>
 	/// This class describes the rfid tags found on the antenna by the searchTag method of the Rfid class
 	/// </summary>
 	public class RfidTag
