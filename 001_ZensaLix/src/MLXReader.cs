@@ -910,9 +910,9 @@ namespace ZensaLix
                 {
                     if (!currentanswer.answerstrings[1].Contains("0078F0"))
                     {
-                        // The first two characters of the data line are the ISO 15693 error code
-                        // from the tag.
-                        throw new InvalidOperationException("LockTagBlock(int, RfidTag): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                        // The data line starts with the response flags; the second byte is the
+                        // ISO 15693 error code from the tag.
+                        throw new InvalidOperationException("LockTagBlock(int, RfidTag): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                     }
                     else if (!currentanswer.answerstrings[2].Contains("COK"))
                     {
@@ -1020,7 +1020,7 @@ namespace ZensaLix
                 {
                     if (!currentanswer.answerstrings[1].Contains("0078F0"))
                     {
-                        throw new InvalidOperationException("LockTagBlock(int): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                        throw new InvalidOperationException("LockTagBlock(int): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                     }
                     else if (!currentanswer.answerstrings[2].Contains("COK"))
                     {
@@ -1931,7 +1931,7 @@ namespace ZensaLix
                     {
                         if (!currentanswer.answerstrings[1].StartsWith("00"))
                         {
-                            throw new InvalidOperationException("ReadDataFromTag(RfidTag, int, int): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                            throw new InvalidOperationException("ReadDataFromTag(RfidTag, int, int): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                         }
                         else if (!currentanswer.answerstrings[2].Contains("COK"))
                         {
@@ -2086,7 +2086,7 @@ namespace ZensaLix
                     {
                         if (!currentanswer.answerstrings[1].StartsWith("00"))
                         {
-                            throw new InvalidOperationException("ReadDataFromTag(RfidTag, int, int, byte[]): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                            throw new InvalidOperationException("ReadDataFromTag(RfidTag, int, int, byte[]): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                         }
                         else if (!currentanswer.answerstrings[2].Contains("COK"))
                         {
@@ -2229,7 +2229,7 @@ namespace ZensaLix
                     {
                         if (!currentanswer.answerstrings[1].StartsWith("00"))
                         {
-                            throw new InvalidOperationException("ReadDataFromTag(int, int): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                            throw new InvalidOperationException("ReadDataFromTag(int, int): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                         }
                         else if (!currentanswer.answerstrings[2].Contains("COK"))
                         {
@@ -2374,7 +2374,7 @@ namespace ZensaLix
                     {
                         if (!currentanswer.answerstrings[1].StartsWith("00"))
                         {
-                            throw new InvalidOperationException("ReadDataFromTag(int, int, byte[]): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                            throw new InvalidOperationException("ReadDataFromTag(int, int, byte[]): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                         }
                         else if (!currentanswer.answerstrings[2].Contains("COK"))
                         {
@@ -2634,7 +2634,7 @@ namespace ZensaLix
                         // These checks run even after a success, and a success passes all of them.
                         if (!currentanswer.answerstrings[1].StartsWith("00"))
                         {
-                            throw new InvalidOperationException("WriteDataOnTag(RfidTag, string, int): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                            throw new InvalidOperationException("WriteDataOnTag(RfidTag, string, int): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                         }
                         else if (!currentanswer.answerstrings[2].Contains("COK"))
                         {
@@ -2673,7 +2673,7 @@ namespace ZensaLix
                             }
                             if (!currentanswer.answerstrings[1].StartsWith("00"))
                             {
-                                throw new InvalidOperationException("WriteDataOnTag(RfidTag, string, int): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                                throw new InvalidOperationException("WriteDataOnTag(RfidTag, string, int): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                             }
                             else if (!currentanswer.answerstrings[2].Contains("COK"))
                             {
@@ -2824,7 +2824,7 @@ namespace ZensaLix
                         }
                         if (!currentanswer.answerstrings[1].StartsWith("00"))
                         {
-                            throw new InvalidOperationException("WriteDataOnTag(RfidTag, int, byte[]): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                            throw new InvalidOperationException("WriteDataOnTag(RfidTag, int, byte[]): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                         }
                         else if (!currentanswer.answerstrings[2].Contains("COK"))
                         {
@@ -2863,7 +2863,7 @@ namespace ZensaLix
                             }
                             if (!currentanswer.answerstrings[1].StartsWith("00"))
                             {
-                                throw new InvalidOperationException("WriteDataOnTag(RfidTag, int, byte[]): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                                throw new InvalidOperationException("WriteDataOnTag(RfidTag, int, byte[]): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                             }
                             else if (!currentanswer.answerstrings[2].Contains("COK"))
                             {
@@ -3014,7 +3014,7 @@ namespace ZensaLix
                         }
                         if (!currentanswer.answerstrings[1].StartsWith("00"))
                         {
-                            throw new InvalidOperationException("WriteDataOnTag(string, int): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                            throw new InvalidOperationException("WriteDataOnTag(string, int): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                         }
                         else if (!currentanswer.answerstrings[2].Contains("COK"))
                         {
@@ -3053,7 +3053,7 @@ namespace ZensaLix
                             }
                             if (!currentanswer.answerstrings[1].StartsWith("00"))
                             {
-                                throw new InvalidOperationException("WriteDataOnTag(string, int): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                                throw new InvalidOperationException("WriteDataOnTag(string, int): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                             }
                             else if (!currentanswer.answerstrings[2].Contains("COK"))
                             {
@@ -3202,7 +3202,7 @@ namespace ZensaLix
                         }
                         if (!currentanswer.answerstrings[1].StartsWith("00"))
                         {
-                            throw new InvalidOperationException("WriteDataOnTag(int, byte[]): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                            throw new InvalidOperationException("WriteDataOnTag(int, byte[]): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                         }
                         else if (!currentanswer.answerstrings[2].Contains("COK"))
                         {
@@ -3241,7 +3241,7 @@ namespace ZensaLix
                             }
                             if (!currentanswer.answerstrings[1].StartsWith("00"))
                             {
-                                throw new InvalidOperationException("WriteDataOnTag(int, byte[]): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                                throw new InvalidOperationException("WriteDataOnTag(int, byte[]): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                             }
                             else if (!currentanswer.answerstrings[2].Contains("COK"))
                             {
@@ -3385,6 +3385,7 @@ namespace ZensaLix
             try
             {
                 _writeBlock = startBlock;
+                _TagType = tagType;
                 _AsyncWriteData = new Thread(_AsyncWriteBlockMethod);
                 _AsyncWriteData.IsBackground = true;
                 _AsyncWriteData.Start();
@@ -3473,7 +3474,7 @@ namespace ZensaLix
                 {
                     if (!currentanswer.answerstrings[1].Contains("0078F0"))
                     {
-                        throw new InvalidOperationException("WriteAfi(RfidTag, byte): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                        throw new InvalidOperationException("WriteAfi(RfidTag, byte): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                     }
                     else if (!currentanswer.answerstrings[2].Contains("COK"))
                     {
@@ -3558,7 +3559,7 @@ namespace ZensaLix
                 {
                     if (!currentanswer.answerstrings[1].Contains("0078F0"))
                     {
-                        throw new InvalidOperationException("WriteAfi(byte): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                        throw new InvalidOperationException("WriteAfi(byte): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                     }
                     else if (!currentanswer.answerstrings[2].Contains("COK"))
                     {
@@ -3709,7 +3710,7 @@ namespace ZensaLix
                 {
                     if (!currentanswer.answerstrings[1].Contains("0078F0"))
                     {
-                        throw new InvalidOperationException("LockAfi(RfidTag): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                        throw new InvalidOperationException("LockAfi(RfidTag): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                     }
                     else if (!currentanswer.answerstrings[2].Contains("COK"))
                     {
@@ -3793,7 +3794,7 @@ namespace ZensaLix
                 {
                     if (!currentanswer.answerstrings[1].Contains("0078F0"))
                     {
-                        throw new InvalidOperationException("LockAfi(): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                        throw new InvalidOperationException("LockAfi(): " + this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                     }
                     else if (!currentanswer.answerstrings[2].Contains("COK"))
                     {
@@ -4096,7 +4097,7 @@ namespace ZensaLix
                     {
                         if (!currentanswer.answerstrings[1].Contains("0078F0"))
                         {
-                            _AsynchronousException = new Exception(this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                            _AsynchronousException = new Exception(this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                             if (AsynchronousExceptionEvent != null)
                             {
                                 AsynchronousExceptionEvent(this, new EventArgs());
@@ -4211,7 +4212,7 @@ namespace ZensaLix
                     {
                         if (!currentanswer.answerstrings[1].StartsWith("00"))
                         {
-                            _AsynchronousException = new Exception(this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                            _AsynchronousException = new Exception(this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                             if (AsynchronousExceptionEvent != null)
                             {
                                 AsynchronousExceptionEvent(this, new EventArgs());
@@ -4329,7 +4330,7 @@ namespace ZensaLix
                     {
                         if (!currentanswer.answerstrings[1].StartsWith("00"))
                         {
-                            _AsynchronousException = new Exception(this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                            _AsynchronousException = new Exception(this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                             if (AsynchronousExceptionEvent != null)
                             {
                                 AsynchronousExceptionEvent(this, new EventArgs());
@@ -4439,7 +4440,7 @@ namespace ZensaLix
                     {
                         if (!currentanswer.answerstrings[1].StartsWith("00"))
                         {
-                            _AsynchronousException = new Exception(this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                            _AsynchronousException = new Exception(this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                             if (AsynchronousExceptionEvent != null)
                             {
                                 AsynchronousExceptionEvent(this, new EventArgs());
@@ -4546,7 +4547,7 @@ namespace ZensaLix
                     {
                         if (!currentanswer.answerstrings[1].StartsWith("00"))
                         {
-                            _AsynchronousException = new Exception(this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(0, 2)));
+                            _AsynchronousException = new Exception(this._getISO15693Errorstring(currentanswer.answerstrings[1].Substring(2, 2)));
                             if (AsynchronousExceptionEvent != null)
                             {
                                 AsynchronousExceptionEvent(this, new EventArgs());
