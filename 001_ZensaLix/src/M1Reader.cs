@@ -19,8 +19,8 @@ namespace ZensaLix
         /// </summary>
         internal string _firmwareVersion = "M1";              // firmware version of the M1 module (No hardware distinction!)
         internal string _hardwareVersion = "unknown";
-        internal int _numberInputPins = 8;
-        internal int _numberOutputPins = 8;
+        internal int _numberInputPins = 4;
+        internal int _numberOutputPins = 4;
         protected internal ReaderType local_readerType = ReaderType.QuasarMR1;
 
         //predefined events
@@ -58,8 +58,8 @@ namespace ZensaLix
         private byte _AFI_Async = 0;
         private bool _ONT = false;			// flag for reader "only new tags" feature
         /// <summary>
-        /// This byte holds the selected antenna and, after SetOutputPinHigh, the output pin bits as
-        /// well.
+        /// This byte holds the selected antenna, one-based; the port register holds it less one,
+        /// and SetOutputPinHigh sets the output pin bits in that register value.
         /// </summary>
         protected internal byte local_currentAntenna = 1;
         #endregion
@@ -273,8 +273,7 @@ namespace ZensaLix
                 {
                     throw new InvalidOperationException("Setting antenna failed!");
                 }
-                // The stored value is the one-based setting. SetOutputPinHigh later ORs pin bits
-                // into this same byte, so antenna and output bits share one field.
+                // The stored value is the one-based setting; the register holds setting - 1.
                 local_currentAntenna = (byte)(setting);
                 return (local_currentAntenna);
             }
@@ -300,16 +299,16 @@ namespace ZensaLix
             {
                 if (isHigh)
                 {
-                    // The output pin bit (pin 1 is 0x01 up to pin 4 is 0x08) is merged with
-                    // local_currentAntenna and written using the same 42 command as antenna
-                    // selection. For example, antenna 2 with pin 3 high sends 0x04 | 0x02 = "06".
-                    local_devicehandle.send("\r2" + (_RF_Flag ? "8" : "0") + "420801" + ((1 << (pinNo - 1)) | local_currentAntenna).ToString("X2") + _computeCRC("2" + (_RF_Flag ? "8" : "0") + "420801" + ((1 << (pinNo - 1)) | local_currentAntenna).ToString("X2")) + "\r");
+                    // The output pin bit (pin 1 is 0x01 up to pin 4 is 0x08) is merged with the
+                    // register value local_currentAntenna - 1 and written using the same 42 command
+                    // as antenna selection. For example, antenna 2 with pin 3 high sends 0x04 | 0x01 = "05".
+                    local_devicehandle.send("\r2" + (_RF_Flag ? "8" : "0") + "420801" + ((1 << (pinNo - 1)) | (local_currentAntenna - 1)).ToString("X2") + _computeCRC("2" + (_RF_Flag ? "8" : "0") + "420801" + ((1 << (pinNo - 1)) | (local_currentAntenna - 1)).ToString("X2")) + "\r");
                 }
                 else
                 {
                     // To clear a bit, the code ANDs the current byte with the inverted pin mask;
                     // for example, 0x06 with pin 3 low becomes 0x02.
-                    local_devicehandle.send("\r2" + (_RF_Flag ? "8" : "0") + "420801" + ((~(1 << (pinNo - 1)) & local_currentAntenna)).ToString("X2") + _computeCRC("2" + (_RF_Flag ? "8" : "0") + "420801" + ((~(1 << (pinNo - 1)) & local_currentAntenna)).ToString("X2")) + "\r");
+                    local_devicehandle.send("\r2" + (_RF_Flag ? "8" : "0") + "420801" + ((~(1 << (pinNo - 1)) & (local_currentAntenna - 1))).ToString("X2") + _computeCRC("2" + (_RF_Flag ? "8" : "0") + "420801" + ((~(1 << (pinNo - 1)) & (local_currentAntenna - 1))).ToString("X2")) + "\r");
                 }
 
                 string reading = "";
@@ -337,11 +336,11 @@ namespace ZensaLix
                     {
                         // The cached byte is only updated after the reader acknowledges the write,
                         // so a failed write leaves the old state in place.
-                        local_currentAntenna = (byte)(((byte)(1 << (byte)(pinNo - 1))) | local_currentAntenna);
+                        local_currentAntenna = (byte)((((byte)(1 << (byte)(pinNo - 1))) | (local_currentAntenna - 1)) + 1);
                     }
                     else
                     {
-                        local_currentAntenna = (byte)((~(1 << (byte)(pinNo - 1))) & local_currentAntenna);
+                        local_currentAntenna = (byte)(((~(1 << (byte)(pinNo - 1))) & (local_currentAntenna - 1)) + 1);
                     }
                 }
             }
@@ -392,10 +391,10 @@ namespace ZensaLix
                 }
                 else
                 {
-                    // The two hex characters at offset 3 are parsed as a byte. Input pin n maps to
+                    // The two hex characters after "22" are the port byte. Input pin n maps to
                     // bit n+3, so pins 1 to 4 read bits 0x10 to 0x80; for example, "F0" reports
                     // all four pins as high.
-                    return ((Convert.ToByte(reading.Substring(3, 2), 16) & (1 << (pinNo + 3))) > 0);
+                    return ((Convert.ToByte(reading.Substring(2, 2), 16) & (1 << (pinNo + 3))) > 0);
                 }
             }
             catch (Exception e)
@@ -418,7 +417,6 @@ namespace ZensaLix
                 case TagType.Auto: return (true);
                 case TagType.ISO14443A: return (true);
                 case TagType.ICodeSL1: return (true);
-                case TagType.ISO15693ASK100: return (true);
                 default: return (false);
             }
         }
@@ -494,7 +492,7 @@ namespace ZensaLix
                 // tag type code, the tag ID, the block number in two hex digits, and a count of
                 // "01". Block numbers above 255 produce more than two digits, because
                 // ToString("X2") only sets a minimum width.
-                local_devicehandle.send("\r6" + (_RF_Flag ? "C" : "4") + "44" + _computeTagType(tag.Type) + tag.TagId + block.ToString("X2") + "01" + _computeCRC("6" + (_RF_Flag ? "C" : "4") + "44" + _computeTagType(tag.Type) + tag.TagId + block.ToString("X2") + "01") + "\r");
+                local_devicehandle.send("\r6" + (_RF_Flag ? "C" : "4") + "44" + _computeTagType(tag.Type) + tag.TagId + (block + _computeStartBlock(tag)).ToString("X2") + "01" + _computeCRC("6" + (_RF_Flag ? "C" : "4") + "44" + _computeTagType(tag.Type) + tag.TagId + (block + _computeStartBlock(tag)).ToString("X2") + "01") + "\r");
                 string reading = "";
                 bool complete = false;
                 while (!complete)
@@ -1015,7 +1013,7 @@ namespace ZensaLix
             {
                 // startBlock and numberBlocks are sent as two hex digits each. The reply payload
                 // after "24" is returned undecoded: two hex characters per byte, without the CRC.
-                local_devicehandle.send("\r6" + (_RF_Flag ? "8" : "0") + "24" + _computeTagType(tag.Type) + tag.TagId + startBlock.ToString("X2") + numberBlocks.ToString("X2") + _computeCRC("6" + (_RF_Flag ? "8" : "0") + "24" + _computeTagType(tag.Type) + tag.TagId + startBlock.ToString("X2") + numberBlocks.ToString("X2")) + "\r");
+                local_devicehandle.send("\r6" + (_RF_Flag ? "8" : "0") + "24" + _computeTagType(tag.Type) + tag.TagId + (startBlock + _computeStartBlock(tag)).ToString("X2") + numberBlocks.ToString("X2") + _computeCRC("6" + (_RF_Flag ? "8" : "0") + "24" + _computeTagType(tag.Type) + tag.TagId + (startBlock + _computeStartBlock(tag)).ToString("X2") + numberBlocks.ToString("X2")) + "\r");
                 string reading = "";
                 bool complete = false;
                 while (!complete)
@@ -1083,7 +1081,7 @@ namespace ZensaLix
             }
             try
             {
-                local_devicehandle.send("\r6" + (_RF_Flag ? "8" : "0") + "24" + _computeTagType(tag.Type) + tag.TagId + startBlock.ToString("X2") + numberBlocks.ToString("X2") + _computeCRC("6" + (_RF_Flag ? "8" : "0") + "24" + _computeTagType(tag.Type) + tag.TagId + startBlock.ToString("X2") + numberBlocks.ToString("X2")) + "\r");
+                local_devicehandle.send("\r6" + (_RF_Flag ? "8" : "0") + "24" + _computeTagType(tag.Type) + tag.TagId + (startBlock + _computeStartBlock(tag)).ToString("X2") + numberBlocks.ToString("X2") + _computeCRC("6" + (_RF_Flag ? "8" : "0") + "24" + _computeTagType(tag.Type) + tag.TagId + (startBlock + _computeStartBlock(tag)).ToString("X2") + numberBlocks.ToString("X2")) + "\r");
                 string reading = "";
                 bool complete = false;
                 while (!complete)
@@ -2177,8 +2175,8 @@ namespace ZensaLix
             }
             switch (tag.Type)
             {
-                // These offsets are added to the caller's block number on writes only. The read
-                // and lock paths send the block number unchanged.
+                // These offsets are added to the caller's block number on reads, writes and
+                // locks alike.
                 case TagType.ISO15693: if (tag.TagId.StartsWith("60")) return (3); else return (0);
                 case TagType.PicoTag: return (3);
                 case TagType.TagItHF: return (0);
@@ -2195,8 +2193,7 @@ namespace ZensaLix
         /// <returns>string</returns>
         internal static string _computeTagType(TagType tagType)
         {
-            // These codes go directly into commands. TagTypeSupported reports ISO15693ASK100 as
-            // supported, but it reaches the default branch here and throws.
+            // These codes go directly into commands; types without a code throw.
             switch (tagType)
             {
                 case TagType.Auto: return ("00");
