@@ -298,13 +298,10 @@ namespace ZensaLix
                     //firmware running
                     if (data.Trim().Length > 16) //not that the reader on power up
                     {
-                        // Here the version digits are read one position further from the end than
-                        // over USB, so the reply is expected to carry one trailing character; the
-                        // type name still uses Length - 8.
-                        HWreq = double.Parse(data.Substring(data.Length - 9, 2))
-                            + (double.Parse(data.Substring(data.Length - 7, 2)) / 100);
-                        FWver = double.Parse(data.Substring(data.Length - 5, 2))
-                            + (double.Parse(data.Substring(data.Length - 3, 2)) / 100);
+                        HWreq = double.Parse(data.Substring(data.Length - 8, 2))
+                            + (double.Parse(data.Substring(data.Length - 6, 2)) / 100);
+                        FWver = double.Parse(data.Substring(data.Length - 4, 2))
+                            + (double.Parse(data.Substring(data.Length - 2, 2)) / 100);
                         ReaderTypeName = data.Substring(0, data.Length - 8).Trim();
                     }
                     else //bootloader
@@ -416,12 +413,10 @@ namespace ZensaLix
                     {
                         if (data.Trim().Length > 16) //not that the reader on power up
                         {
-                            // Same offsets as the network reply, one character earlier than the
-                            // USB form.
-                            HWreq = double.Parse(data.Substring(data.Length - 9, 2))
-                                + (double.Parse(data.Substring(data.Length - 7, 2)) / 100);
-                            FWver = double.Parse(data.Substring(data.Length - 5, 2))
-                                + (double.Parse(data.Substring(data.Length - 3, 2)) / 100);
+                            HWreq = double.Parse(data.Substring(data.Length - 8, 2))
+                                + (double.Parse(data.Substring(data.Length - 6, 2)) / 100);
+                            FWver = double.Parse(data.Substring(data.Length - 4, 2))
+                                + (double.Parse(data.Substring(data.Length - 2, 2)) / 100);
                             ReaderTypeName = data.Substring(0, data.Length - 8).Trim();
                         }
                         else //bootloader
@@ -438,10 +433,10 @@ namespace ZensaLix
                     }
                     else
                     {
-                        HWreq = double.Parse(data.Substring(data.Length - 9, 2))
-                            + (double.Parse(data.Substring(data.Length - 7, 2)) / 100);
-                        FWver = double.Parse(data.Substring(data.Length - 5, 2))
-                            + (double.Parse(data.Substring(data.Length - 3, 2)) / 100);
+                        HWreq = double.Parse(data.Substring(data.Length - 8, 2))
+                            + (double.Parse(data.Substring(data.Length - 6, 2)) / 100);
+                        FWver = double.Parse(data.Substring(data.Length - 4, 2))
+                            + (double.Parse(data.Substring(data.Length - 2, 2)) / 100);
                         ReaderTypeName = data.Substring(0, data.Length - 8).Trim();
                     }
                 }
