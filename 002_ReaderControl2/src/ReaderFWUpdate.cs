@@ -56,31 +56,31 @@ namespace ReaderControl2
                
                 switch ((ZensaLix.ReaderType)ReaderControl2._Reader.GetReaderType())
                 {                   
-                    case ZensaLix.ReaderType.QUASARLR:
+                    case ZensaLix.ReaderType.QuasarLR:
                         if (v.Produktname.ToUpper().StartsWith("QUASARLR"))
                         {
                             FWVersionListReader.Add(v);
                         }
                         break;
-                    case ZensaLix.ReaderType.QUASARMR1:
+                    case ZensaLix.ReaderType.QuasarMR1:
                         if (v.Produktname.ToUpper().StartsWith("QUASARMR1"))
                         {
                             FWVersionListReader.Add(v);
                         }
                         break;
-                    case ZensaLix.ReaderType.QUASARMX:
+                    case ZensaLix.ReaderType.QuasarMX:
                         if (v.Produktname.ToUpper().StartsWith("QUASARMX"))
                         {
                             FWVersionListReader.Add(v);
                         }
                         break;
-                    case ZensaLix.ReaderType.QUASARSR:
+                    case ZensaLix.ReaderType.QuasarSR:
                         if (v.Produktname.ToUpper().StartsWith("QUASARSR"))
                         {
                             FWVersionListReader.Add(v);
                         }
                         break;
-                    case ZensaLix.ReaderType.DESKID_ISO:
+                    case ZensaLix.ReaderType.DeskID_ISO:
                         if (v.Produktname.ToUpper().StartsWith("DESKID_ISO"))
                         {
                             FWVersionListReader.Add(v);
@@ -92,7 +92,7 @@ namespace ReaderControl2
                             FWVersionListReader.Add(v);
                         }
                         break;
-                    case ZensaLix.ReaderType.DWARF15:
+                    case ZensaLix.ReaderType.Dwarf15:
                         if (v.Produktname.ToUpper().StartsWith("DWARF15"))
                         {
                             FWVersionListReader.Add(v);

@@ -316,9 +316,7 @@ namespace ReaderControl2
 			rfidTag.TagId = _WRFormtag.TagID;
 			try
 			{
-				// The block number entered in the box is decremented by one before it is passed,
-				// so entering 5 sends 4. Entering 0 sends -1.
-				ReaderControl2._Reader.LockTagBlock(_LockBlockNumber - 1, rfidTag);
+				ReaderControl2._Reader.LockTagBlock(_LockBlockNumber, rfidTag);
 				label7.BackColor = Color.Green;
 				label7.Text = "Success";
 			}
