@@ -90,6 +90,24 @@ public class ReaderControl2Tests
         });
     }
 
+    /// <summary>Clicks the button that opens the dialog and runs the body in the dialog.</summary>
+    public static void InDialog<T>(Form main, string button, Action<T> body) where T : Form
+    {
+        Exception failure = null;
+        main.BeginInvoke(new MethodInvoker(() =>
+        {
+            T form = Application.OpenForms.OfType<T>().Single();
+            try { body(form); }
+            catch (Exception e) { failure = e; }
+            finally { form.Close(); }
+        }));
+        Click(main, button);
+        if (failure != null)
+        {
+            ExceptionDispatchInfo.Capture(failure).Throw();
+        }
+    }
+
     /// <summary>Lists the tags, opens the read/write window on the first one and runs the body in it.</summary>
     static void WithWRForm(Simulator sim, Action<ReaderControl2.WRForm> body)
     {
@@ -99,20 +117,8 @@ public class ReaderControl2Tests
             Click(main, "buttonReadTags");
             Pump(() => tags.Items.Count == 1);
             tags.Items[0].Selected = true;
-            Exception failure = null;
-            main.BeginInvoke(new MethodInvoker(() =>
-            {
-                ReaderControl2.WRForm form = Application.OpenForms.OfType<ReaderControl2.WRForm>().Single();
-                try { body(form); }
-                catch (Exception e) { failure = e; }
-                finally { form.Close(); }
-            }));
-            Click(main, "buttonReadWrite");
+            InDialog(main, "buttonReadWrite", body);
             main.Close();
-            if (failure != null)
-            {
-                ExceptionDispatchInfo.Capture(failure).Throw();
-            }
         }
     }
 

@@ -47,7 +47,14 @@ namespace ReaderControl2
             {
             }
 
+            FilterFWVersions();
+        }
 
+        /// <summary>
+        /// Picks the versions for the connected reader's type from fu and lists them.
+        /// </summary>
+        private void FilterFWVersions()
+        {
             FWVersionListReader = new List<FWVersion>();
 
             //filter FW-Versions for Reader-Type
@@ -101,6 +108,11 @@ namespace ReaderControl2
 
                 }
             }
+            comboBoxAvailableFW.Items.Clear();
+            foreach (FWVersion v in FWVersionListReader)
+            {
+                comboBoxAvailableFW.Items.Add(v.Produktname + " " + v.Version);
+            }
         }
 
         private void checkBoxFWDLAuto_CheckedChanged(object sender, EventArgs e)
@@ -138,8 +150,8 @@ namespace ReaderControl2
             {
                 WebClient webClient = new WebClient();
                 webClient.DownloadFile(
-                      "http://updates.example/fileadmin/versions/FirmwareVersions.xml",
-                      ReaderControl2._cwd + "\\..\\..\\FirmwareVersions.xml");
+                      Properties.Settings.Default.UpdateBaseAddress + "FirmwareVersions.xml",
+                      ReaderControl2._cwd + "\\FirmwareVersions.xml");
             }
             catch (Exception err)
             {
@@ -150,10 +162,11 @@ namespace ReaderControl2
             fu = new FWVersionsuebersicht();
             try
             {
-                StreamReader sr = new StreamReader(ReaderControl2._cwd + "\\..\\..\\FirmwareVersions.xml");
+                StreamReader sr = new StreamReader(ReaderControl2._cwd + "\\FirmwareVersions.xml");
                 XmlSerializer xreader = new XmlSerializer(fu.GetType());
                 fu = (FWVersionsuebersicht)xreader.Deserialize(sr);
                 sr.Close();                
+                FilterFWVersions();
             }
             catch
             {
@@ -169,7 +182,8 @@ namespace ReaderControl2
 
         private void buttonOK_Click(object sender, EventArgs e)
         {
-            
+            // The check boxes have already stored their choice.
+            this.Close();
         }
 
         protected override void Dispose(bool disposing)

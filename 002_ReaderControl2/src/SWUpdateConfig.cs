@@ -36,14 +36,14 @@ namespace ReaderControl2
         {
             InitializeComponent();
 
-            string[] FolderNameParts = ReaderControl2._cwd.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] FolderNameParts = ReaderControl2._cwd.Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
             int PartsIndex;
             for (PartsIndex = FolderNameParts.Length - 1; PartsIndex >= 0; PartsIndex--)
             {
                 if (FolderNameParts[PartsIndex].ToLower().Equals("bin"))
                     break;
             }
-            string CurDir = "";
+            string CurDir = ReaderControl2._cwd.StartsWith("/") ? "/" : "";
             for (int i = 0; i <= PartsIndex; i++)
             {
                 CurDir += FolderNameParts[i] + "\\";
@@ -64,13 +64,25 @@ namespace ReaderControl2
             comboBoxAvailableUpdates.Text = "Choose Version";
             comboBoxAvailableUpdates.SelectedIndex = -1;
 
+            ReadSoftwareVersions();
+        }
 
+        /// <summary>
+        /// Reads the software versions overview into vu and lists its versions.
+        /// </summary>
+        private void ReadSoftwareVersions()
+        {
             try
             {
                 StreamReader sr = new StreamReader(ReaderControl2._cwd + "\\SoftwareVersions.xml");
                 XmlSerializer xreader = new XmlSerializer(vu.GetType());
                 vu = (Versionsuebersicht)xreader.Deserialize(sr);
                 sr.Close();
+                comboBoxAvailableUpdates.Items.Clear();
+                foreach (SWVersion v in vu.SWVersionListWeb)
+                {
+                    comboBoxAvailableUpdates.Items.Add(v.Produktname + " " + v.Version);
+                }
             }
             catch
             {
@@ -112,7 +124,7 @@ namespace ReaderControl2
             {
                 WebClient webClient = new WebClient();
                 webClient.DownloadFile(
-                      "http://updates.example/fileadmin/versions/SoftwareVersions.xml",
+                      Properties.Settings.Default.UpdateBaseAddress + "SoftwareVersions.xml",
                       ReaderControl2._cwd + "\\SoftwareVersions.xml");
             }
             catch (Exception ex)
@@ -120,6 +132,7 @@ namespace ReaderControl2
                 MessageBox.Show("Couldn't download version overview file.\nError encountered: " + ex.Message);
                 return;
             }
+            ReadSoftwareVersions();
         }
 
         protected override void Dispose(bool disposing)

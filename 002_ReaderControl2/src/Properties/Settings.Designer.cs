@@ -15,5 +15,18 @@ namespace ReaderControl2.Properties
 		}
 
 		private static Settings defaultInstance = (Settings)Synchronized(new Settings());
+
+		/// <summary>
+		/// Where the update dialogs download the version overviews from.
+		/// </summary>
+		[ApplicationScopedSetting]
+		[DefaultSettingValue("http://updates.example/fileadmin/versions/")]
+		public string UpdateBaseAddress
+		{
+			get
+			{
+				return (string)this["UpdateBaseAddress"];
+			}
+		}
 	}
 }
