@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using ReaderSim;
 using Xunit;
+using ZensaLix;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -19,6 +21,41 @@ static class Helpers
     {
         string ip = "127.0.0." + (2 + Interlocked.Increment(ref _next) % 250);
         return new Simulator(model, ip, 0, tags.Length > 0 ? tags : null);
+    }
+
+    /// <summary>Runs the test with a reader connected to a simulated reader of that model with these tags.</summary>
+    public static void WithReader<T>(string model, SimTag[] tags, Func<Simulator, T> open, Action<Simulator, T> test) where T : IRfidReader
+    {
+        using (Simulator sim = Sim(model, tags))
+        {
+            T reader = open(sim);
+            try
+            {
+                test(sim, reader);
+            }
+            finally
+            {
+                reader.Close();
+            }
+        }
+    }
+
+    /// <summary>The tags in the reader's queue, as "Type ID".</summary>
+    public static List<string> Fetched(IRfidReader reader)
+    {
+        List<string> ids = new List<string>();
+        try
+        {
+            while (true)
+            {
+                RfidTag tag = reader.FetchNextTag();
+                ids.Add(tag.Type + " " + tag.TagId);
+            }
+        }
+        catch (InvalidOperationException)
+        {
+        }
+        return ids;
     }
 
     /// <summary>Waits until the condition holds, at most five seconds.</summary>

@@ -20,40 +20,12 @@ public class M1ReaderTests
 
     static void WithQuasarMR1(SimTag[] tags, Action<Simulator, M1Reader> test)
     {
-        using (Simulator sim = Helpers.Sim("QuasarMR1", tags))
-        {
-            QuasarMR1 reader = new QuasarMR1(sim.Address, sim.Port);
-            try
-            {
-                test(sim, reader);
-            }
-            finally
-            {
-                reader.Close();
-            }
-        }
+        Helpers.WithReader<M1Reader>("QuasarMR1", tags, sim => new QuasarMR1(sim.Address, sim.Port), test);
     }
 
     static RfidTag Tag(TagType type, string id)
     {
         return new RfidTag(type) { TagId = id };
-    }
-
-    static List<string> Fetched(IRfidReader reader)
-    {
-        List<string> ids = new List<string>();
-        try
-        {
-            while (true)
-            {
-                RfidTag tag = reader.FetchNextTag();
-                ids.Add(tag.Type + " " + tag.TagId);
-            }
-        }
-        catch (InvalidOperationException)
-        {
-        }
-        return ids;
     }
 
     [Theory]
@@ -83,7 +55,7 @@ public class M1ReaderTests
             reader.ReadSingleTagId(TagType.ICodeSL1, 0x07);
             sim.Tags.RemoveRange(0, 2);
             reader.ReadSingleTagId(TagType.Auto);
-            Assert.Equal(new[] { "TagItHF A1B2C3D4", "ICodeSL1 E0040000AABBCCDD" }, Fetched(reader));
+            Assert.Equal(new[] { "TagItHF A1B2C3D4", "ICodeSL1 E0040000AABBCCDD" }, Helpers.Fetched(reader));
         });
     }
 
@@ -96,12 +68,12 @@ public class M1ReaderTests
             reader.TagIdReadCompletedEvent += (s, e) => completed.Set();
             reader.ReadUniqueTagIds(TagType.Auto);
             Assert.True(completed.WaitOne(5000));
-            Assert.Equal(new[] { "ISO15693 E00401001A2B3C4D", "ISO15693 6000000000000001", "ICodeSL1 E0040000AABBCCDD", "TagItHF A1B2C3D4" }, Fetched(reader));
+            Assert.Equal(new[] { "ISO15693 E00401001A2B3C4D", "ISO15693 6000000000000001", "ICodeSL1 E0040000AABBCCDD", "TagItHF A1B2C3D4" }, Helpers.Fetched(reader));
 
             completed.Reset();
             reader.ReadUniqueTagIds(TagType.ISO15693, 0x07);
             Assert.True(completed.WaitOne(5000));
-            Assert.Equal(new[] { "ISO15693 E00401001A2B3C4D" }, Fetched(reader));
+            Assert.Equal(new[] { "ISO15693 E00401001A2B3C4D" }, Helpers.Fetched(reader));
         });
     }
 
@@ -121,9 +93,9 @@ public class M1ReaderTests
             Thread.Sleep(400);
             reader.CancelContinuousTagIdRead();
             Assert.True(completed.WaitOne(5000));
-            Assert.Equal(new[] { "ISO15693 E00401001A2B3C4D", "ISO15693 6000000000000001" }, Fetched(reader));
+            Assert.Equal(new[] { "ISO15693 E00401001A2B3C4D", "ISO15693 6000000000000001" }, Helpers.Fetched(reader));
             Assert.Null(Record.Exception(() => reader.ReadSingleTagId(TagType.TagItHF)));
-            Assert.Equal(new[] { "TagItHF A1B2C3D4" }, Fetched(reader));
+            Assert.Equal(new[] { "TagItHF A1B2C3D4" }, Helpers.Fetched(reader));
 
             // The same tag again and again.
             read = 0;
@@ -131,7 +103,7 @@ public class M1ReaderTests
             Helpers.WaitFor(() => read >= 3);
             reader.CancelContinuousTagIdRead();
             Assert.True(completed.WaitOne(5000));
-            Assert.All(Fetched(reader), id => Assert.Equal("ICodeSL1 E0040000AABBCCDD", id));
+            Assert.All(Helpers.Fetched(reader), id => Assert.Equal("ICodeSL1 E0040000AABBCCDD", id));
             Assert.Equal("No exception has occurred", reader.AsynchronousException().Message);
         });
     }
@@ -192,7 +164,7 @@ public class M1ReaderTests
             Assert.Equal(3, reader.AntennaSelected(3));
             Assert.Equal(0x02, sim.Outputs);
             reader.ReadSingleTagId(TagType.TagItHF);
-            Assert.Equal(new[] { "TagItHF A1B2C3D4" }, Fetched(reader));
+            Assert.Equal(new[] { "TagItHF A1B2C3D4" }, Helpers.Fetched(reader));
 
             sim.Inputs[0] = true;
             sim.Inputs[2] = true;

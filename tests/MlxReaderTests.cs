@@ -76,21 +76,9 @@ public class MlxReaderTests
 
     static readonly TagType Iso = TagType.ISO15693ASK100;
 
-    /// <summary>Runs the test with a QuasarMX connected to a simulated reader with these tags.</summary>
     static void WithQuasarMX(SimTag[] tags, Action<Simulator, QuasarMX> test)
     {
-        using (Simulator sim = Helpers.Sim("QuasarMX", tags))
-        {
-            QuasarMX reader = new QuasarMX(sim.Address, sim.Port);
-            try
-            {
-                test(sim, reader);
-            }
-            finally
-            {
-                reader.Close();
-            }
-        }
+        Helpers.WithReader("QuasarMX", tags, sim => new QuasarMX(sim.Address, sim.Port), test);
     }
 
     static RfidTag Tag(string id)
@@ -98,20 +86,10 @@ public class MlxReaderTests
         return new RfidTag(Iso) { TagId = id };
     }
 
+    /// <summary>The IDs of the tags in the reader's queue.</summary>
     static List<string> Fetched(IRfidReader reader)
     {
-        List<string> ids = new List<string>();
-        try
-        {
-            while (true)
-            {
-                ids.Add(reader.FetchNextTag().TagId);
-            }
-        }
-        catch (InvalidOperationException)
-        {
-        }
-        return ids;
+        return Helpers.Fetched(reader).ConvertAll(tag => tag.Split(' ')[1]);
     }
 
     [Fact]
@@ -356,22 +334,14 @@ public class MlxReaderTests
     [Fact]
     public void QuasarLRPowerIsRoundedToItsStepsAndLimits()
     {
-        using (Simulator sim = Helpers.Sim("QuasarLR"))
+        Helpers.WithReader("QuasarLR", new SimTag[0], sim => new QuasarLR(sim.Address, sim.Port), (sim, reader) =>
         {
-            QuasarLR reader = new QuasarLR(sim.Address, sim.Port);
-            try
-            {
-                Assert.Equal(1250, reader.HFPower(1300));
-                Assert.Equal(1250, sim.Power);
-                Assert.Equal(1500, reader.HFPower(1375));
-                Assert.Equal(8000, reader.HFPower(9000));
-                Assert.Equal(8000, sim.Power);
-            }
-            finally
-            {
-                reader.Close();
-            }
-        }
+            Assert.Equal(1250, reader.HFPower(1300));
+            Assert.Equal(1250, sim.Power);
+            Assert.Equal(1500, reader.HFPower(1375));
+            Assert.Equal(8000, reader.HFPower(9000));
+            Assert.Equal(8000, sim.Power);
+        });
     }
 
     [Fact]
