@@ -46,6 +46,7 @@ public class UpdateDialogTests : IDisposable
     {
         Helpers.Stop(_server);
         ReaderControl2.ReaderControl2._cwd = Application.StartupPath;
+        Directory.Delete(Path.GetDirectoryName(Path.GetDirectoryName(_cwd)), true);
     }
 
     static string[] Items(ComboBox box)
