@@ -16,8 +16,7 @@ namespace ReaderSim
             { "ISO15693", 1 }, { "ICodeSL1", 2 }, { "TagItHF", 3 }, { "ISO14443A", 4 }, { "PicoTag", 6 }
         };
 
-        // The loop that streams tag lines, while one runs.
-        private Thread _loop;
+        // A loop streams tag lines.
         private bool _looping;
 
         public M1Connection(Simulator sim, NetworkStream stream)
@@ -53,7 +52,7 @@ namespace ReaderSim
                 // In loop mode any frame ends the loop and is not run; the ack is the last line.
                 if (_looping)
                 {
-                    StopLoop();
+                    _looping = false;
                     Reply("9C");
                     continue;
                 }
@@ -71,13 +70,8 @@ namespace ReaderSim
         {
             lock (Sim)
             {
-                StopLoop();
+                _looping = false;
             }
-        }
-
-        private void StopLoop()
-        {
-            _looping = false;
         }
 
         private static int Hex(string fields, int at)
@@ -110,12 +104,14 @@ namespace ReaderSim
                     Reply("22" + ((inputs << 4) | (Sim.Outputs & 0x0F)).ToString("X2"));
                     break;
                 case 0x42:
-                    if (fields.Length != 6 || fields.Substring(2, 2) != "01" || (type != 7 && type != 8))
+                    // Address 07 is the port direction, 08 the port.
+                    int address = Hex(fields, 0);
+                    if (fields.Length != 6 || fields.Substring(2, 2) != "01" || (address != 7 && address != 8))
                     {
                         Fail(command);
                         break;
                     }
-                    if (type == 8)
+                    if (address == 8)
                     {
                         Sim.Outputs = Hex(fields, 4);
                     }
@@ -152,9 +148,9 @@ namespace ReaderSim
                 Reply("1C");
                 _looping = true;
                 bool unique = (flags & 0x02) != 0;
-                _loop = new Thread(() => Loop(type, afi, unique));
-                _loop.IsBackground = true;
-                _loop.Start();
+                Thread loop = new Thread(() => Loop(type, afi, unique));
+                loop.IsBackground = true;
+                loop.Start();
             }
             else if ((flags & 0x02) != 0)
             {
