@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Net.Sockets;
 using System.Threading;
 using ReaderSim;
 using Xunit;
@@ -33,8 +34,12 @@ public class M1ReaderTests
     [InlineData(ReaderType.QuasarSR)]
     public void BothModelsConnect(ReaderType type)
     {
+        string address;
+        int port;
         using (Simulator sim = Helpers.Sim(type.ToString()))
         {
+            address = sim.Address;
+            port = sim.Port;
             sim.Serial = "0BADCAFE";
             M1Reader reader = type == ReaderType.QuasarSR ? (M1Reader)new QuasarSR(sim.Address, sim.Port) : new QuasarMR1(sim.Address, sim.Port);
             Assert.Equal(type, reader.GetReaderType());
@@ -44,6 +49,10 @@ public class M1ReaderTests
             Assert.Equal(4, reader.GetNumberOutputPins());
             reader.Close();
         }
+        // Where no reader listens, the constructor says what failed.
+        InvalidOperationException e = Assert.Throws<InvalidOperationException>(() => type == ReaderType.QuasarSR ? (M1Reader)new QuasarSR(address, port) : new QuasarMR1(address, port));
+        Assert.Equal("Creating reader object failed", e.Message);
+        Assert.IsType<SocketException>(e.InnerException);
     }
 
     [Fact]

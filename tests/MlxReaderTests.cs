@@ -71,6 +71,8 @@ public class MlxReaderTests
         {
             InvalidOperationException e = Assert.Throws<InvalidOperationException>(() => new QuasarMX(sim.Address, sim.Port));
             Assert.Contains("Wrong reader type detected: QR15", e.InnerException.Message);
+            // The failed attempt leaves the address free for the right model.
+            new QR15(sim.Address, sim.Port).Close();
         }
     }
 
@@ -316,6 +318,12 @@ public class MlxReaderTests
             reader.ReadSingleTagId(Iso);
             Assert.False(sim.FieldOn);
             Assert.Equal(new[] { "E007000011223344" }, Fetched(reader));
+
+            // Switched back on, the field stays on for the next commands of the same tag type.
+            reader.RFFieldEnabled(true);
+            Assert.True(sim.FieldOn);
+            reader.ReadSingleTagId(Iso);
+            Assert.Equal(new[] { "E007000011223344" }, Fetched(reader));
         });
     }
 
@@ -353,6 +361,12 @@ public class MlxReaderTests
             reader.Close();
             Helpers.WaitFor(() => sim.Received.Contains("RST"));
             Assert.Throws<ObjectDisposedException>(() => reader.ReadSingleTagId(Iso));
+
+            // The address is free again at once, and taken while the new reader is open.
+            reader = new QuasarMX(sim.Address, sim.Port);
+            InvalidOperationException e = Assert.Throws<InvalidOperationException>(() => new QuasarMX(sim.Address, sim.Port));
+            Assert.Contains("is already being used", e.InnerException.Message);
+            reader.Close();
         }
     }
 }

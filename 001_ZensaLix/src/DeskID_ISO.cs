@@ -160,6 +160,7 @@ namespace ZensaLix
             {
                 // A disposed communication interface is passed on as its own exception type, not
                 // wrapped. No reset is tried, since the interface cannot be used.
+                try { local_mutex.ReleaseMutex(); } catch { }
                 try { local_mutex.Close(); } catch { }
                 throw new ObjectDisposedException("Communication interface", e);
             }
@@ -167,6 +168,7 @@ namespace ZensaLix
             {
                 //Clean up our none/bad leftovers
                 try { local_devicehandle.send("RST\r"); local_devicehandle.sendRequest("RST"); local_devicehandle.CloseConnection(); } catch { }
+                try { local_mutex.ReleaseMutex(); } catch { }
                 try { local_mutex.Close(); } catch { }
                 throw new InvalidOperationException("DeskID_ISO(string): Reader object could not be created", e); //Pass the exception on to the application
             }
@@ -295,6 +297,7 @@ namespace ZensaLix
             }
             catch (ObjectDisposedException e)
             {
+                try { local_mutex.ReleaseMutex(); } catch { }
                 try { local_mutex.Close(); } catch { }
                 throw new ObjectDisposedException("Communication interface", e);
             }
@@ -302,6 +305,7 @@ namespace ZensaLix
             {
                 //Clean up our none/bad leftovers
                 try { local_devicehandle.send("RST\r"); local_devicehandle.sendRequest("RST"); local_devicehandle.CloseConnection(); } catch { }
+                try { local_mutex.ReleaseMutex(); } catch { }
                 try { local_mutex.Close(); } catch { }
                 throw new InvalidOperationException("DeskID_ISO(USBDevice): Reader object could not be created", e); //Pass the exception on to the application
             }

@@ -175,6 +175,7 @@ namespace ZensaLix
             {
                 //Clean up our none/bad leftovers
                 try { local_devicehandle.send("RST\r"); local_devicehandle.sendRequest("RST"); local_devicehandle.CloseConnection(); } catch { }
+                try { local_mutex.ReleaseMutex(); } catch { }
                 try { local_mutex.Close(); } catch { }
                 throw new InvalidOperationException("Dwarf15(string, int): Reader object could not be created", e); //Pass the exception on to the application
             }
@@ -311,6 +312,7 @@ namespace ZensaLix
             catch (ObjectDisposedException e)
             {
                 // A disposed interface is passed on unwrapped, without a reset attempt.
+                try { local_mutex.ReleaseMutex(); } catch { }
                 try { local_mutex.Close(); } catch { }
                 throw new ObjectDisposedException("Communication interface", e);
             }
@@ -318,6 +320,7 @@ namespace ZensaLix
             {
                 //Clean up our none/bad leftovers
                 try { local_devicehandle.send("RST\r"); local_devicehandle.sendRequest("RST"); local_devicehandle.CloseConnection(); } catch { }
+                try { local_mutex.ReleaseMutex(); } catch { }
                 try { local_mutex.Close(); } catch { }
                 throw new InvalidOperationException("Dwarf15(string): Reader object could not be created", e); //Pass the exception on to the application
             }
@@ -450,6 +453,7 @@ namespace ZensaLix
             }
             catch (ObjectDisposedException e)
             {
+                try { local_mutex.ReleaseMutex(); } catch { }
                 try { local_mutex.Close(); } catch { }
                 throw new ObjectDisposedException("Communication interface", e);
             }
@@ -457,6 +461,7 @@ namespace ZensaLix
             {
                 //Clean up our none/bad leftovers
                 try { local_devicehandle.send("RST\r"); local_devicehandle.sendRequest("RST"); local_devicehandle.CloseConnection(); } catch { }
+                try { local_mutex.ReleaseMutex(); } catch { }
                 try { local_mutex.Close(); } catch { }
                 throw new InvalidOperationException("Dwarf15(USBDevice): Reader object could not be created", e); //Pass the exception on to the application
             }

@@ -224,6 +224,7 @@ namespace ZensaLix
                 {
                     // Close only drops this handle. The original exception is wrapped and thrown
                     // below.
+                    try { this.local_mutex.ReleaseMutex(); } catch { }
                     this.local_mutex.Close();
                 }
                 catch
@@ -376,6 +377,7 @@ namespace ZensaLix
                 // ObjectDisposedException instead of InvalidOperationException.
                 try
                 {
+                    try { this.local_mutex.ReleaseMutex(); } catch { }
                     this.local_mutex.Close();
                 }
                 catch
@@ -402,6 +404,7 @@ namespace ZensaLix
 
                 try
                 {
+                    try { this.local_mutex.ReleaseMutex(); } catch { }
                     this.local_mutex.Close();
                 }
                 catch
@@ -551,6 +554,7 @@ namespace ZensaLix
                 // attempt.
                 try
                 {
+                    try { this.local_mutex.ReleaseMutex(); } catch { }
                     this.local_mutex.Close();
                 }
                 catch
@@ -577,6 +581,7 @@ namespace ZensaLix
 
                 try
                 {
+                    try { this.local_mutex.ReleaseMutex(); } catch { }
                     this.local_mutex.Close();
                 }
                 catch

@@ -191,6 +191,7 @@ namespace ZensaLix
                 // skips the reset and keeps its exception type.
                 try
                 {
+                    try { this.local_mutex.ReleaseMutex(); } catch { }
                     this.local_mutex.Close();
                 }
                 catch
@@ -219,6 +220,7 @@ namespace ZensaLix
 
                 try
                 {
+                    try { this.local_mutex.ReleaseMutex(); } catch { }
                     this.local_mutex.Close();
                 }
                 catch
@@ -367,6 +369,7 @@ namespace ZensaLix
                 // Passed on as ObjectDisposedException, without a reset attempt.
                 try
                 {
+                    try { this.local_mutex.ReleaseMutex(); } catch { }
                     this.local_mutex.Close();
                 }
                 catch
@@ -394,6 +397,7 @@ namespace ZensaLix
 
                 try
                 {
+                    try { this.local_mutex.ReleaseMutex(); } catch { }
                     this.local_mutex.Close();
                 }
                 catch
@@ -542,6 +546,7 @@ namespace ZensaLix
                 // Passed on as ObjectDisposedException, without a reset attempt.
                 try
                 {
+                    try { this.local_mutex.ReleaseMutex(); } catch { }
                     this.local_mutex.Close();
                 }
                 catch
@@ -569,6 +574,7 @@ namespace ZensaLix
 
                 try
                 {
+                    try { this.local_mutex.ReleaseMutex(); } catch { }
                     this.local_mutex.Close();
                 }
                 catch

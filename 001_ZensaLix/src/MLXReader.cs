@@ -550,6 +550,23 @@ namespace ZensaLix
         /// <returns>State of automatic RF field shut down</returns>
         public bool RFFieldEnabled(bool setting)
         {
+            // The field was left off by the last command, so switching the flag back on sets the
+            // last tag type again, which switches the field on.
+            if (setting && !_RF_Flag)
+            {
+                if (!local_mutex.WaitOne(50))
+                {
+                    throw new InvalidOperationException("RFFieldEnabled(bool): Reader is busy");
+                }
+                try
+                {
+                    this._SetTagType(this.local_lastTagType);
+                }
+                finally
+                {
+                    local_mutex.ReleaseMutex();
+                }
+            }
             _RF_Flag = setting;
             return _RF_Flag;
         }
@@ -760,7 +777,7 @@ namespace ZensaLix
         public void Close()
         {
             // If the mutex is held, a continuous job may be running, so every cancel flag is
-            // cleared first so its worker leaves its loop.
+            // cleared first so its worker leaves its loop; a successful probe is released at once.
             if (!local_mutex.WaitOne(0))
             {
                 CancelContinuousTagIdRead();
@@ -769,6 +786,10 @@ namespace ZensaLix
                 CancelContinuousReadData();
                 CancelContinuousWriteAfi();
                 CancelContinuousWriteData();
+            }
+            else
+            {
+                local_mutex.ReleaseMutex();
             }
             // A failed 10 ms wait throws before any reset or close is sent, which leaves the
             // connection open.
@@ -810,6 +831,7 @@ namespace ZensaLix
             if (!this.isDisposed)
             {
                 ///Dispose managed resources.
+                bool owned = false;
                 try
                 {
                     // The cleanup here is the same as Close, but it waits up to 2 s for the
@@ -823,7 +845,11 @@ namespace ZensaLix
                         CancelContinuousWriteAfi();
                         CancelContinuousWriteData();
                     }
-                    local_mutex.WaitOne(2000);
+                    else
+                    {
+                        local_mutex.ReleaseMutex();
+                    }
+                    owned = local_mutex.WaitOne(2000);
                     local_devicehandle.sendRequest("RST");
                     local_devicehandle.CloseConnection();
                 }
@@ -832,7 +858,12 @@ namespace ZensaLix
                 }
                 try
                 {
-                    local_mutex.ReleaseMutex();
+                    // Only what this call took is released; a mutex already closed (by Close or
+                    // a failed constructor) is not released again.
+                    if (owned)
+                    {
+                        local_mutex.ReleaseMutex();
+                    }
                     local_mutex.Close();
                 }
                 catch { }

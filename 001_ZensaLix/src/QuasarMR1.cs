@@ -143,7 +143,7 @@ namespace ZensaLix
             {
                 // Any failure after the interface exists closes it and is rethrown wrapped, so
                 // callers see a single exception type.
-                local_devicehandle.CloseConnection();
+                local_devicehandle?.CloseConnection();
                 throw new InvalidOperationException("Creating reader object failed", eExep);
             }
         }
@@ -259,7 +259,7 @@ namespace ZensaLix
             {
                 // The catch closes the interface before rethrowing, so a failed constructor does
                 // not leave the port held open.
-                local_devicehandle.CloseConnection();
+                local_devicehandle?.CloseConnection();
                 throw new InvalidOperationException("Could not set up reader object", eExep);
             }
 

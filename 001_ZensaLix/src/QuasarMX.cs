@@ -177,6 +177,7 @@ namespace ZensaLix
                 // removed device apart from other failures.
                 try
                 {
+                    try { local_mutex.ReleaseMutex(); } catch { }
                     local_mutex.Close();
                 }
                 catch { }
@@ -198,8 +199,9 @@ namespace ZensaLix
                 { }
                 try
                 {
-                    // The mutex is closed without being released; errors while closing are ignored
-                    // so the original failure is the one reported.
+                    // The mutex is released if it is still held, then closed; errors while closing
+                    // are ignored so the original failure is the one reported.
+                    try { local_mutex.ReleaseMutex(); } catch { }
                     local_mutex.Close();
                 }
                 catch { }
@@ -333,6 +335,7 @@ namespace ZensaLix
             {
                 try
                 {
+                    try { local_mutex.ReleaseMutex(); } catch { }
                     local_mutex.Close();
                 }
                 catch { }
@@ -355,6 +358,7 @@ namespace ZensaLix
                 { }
                 try
                 {
+                    try { local_mutex.ReleaseMutex(); } catch { }
                     local_mutex.Close();
                 }
                 catch { }
@@ -485,6 +489,7 @@ namespace ZensaLix
             {
                 try
                 {
+                    try { local_mutex.ReleaseMutex(); } catch { }
                     local_mutex.Close();
                 }
                 catch { }
@@ -506,6 +511,7 @@ namespace ZensaLix
                 { }
                 try
                 {
+                    try { local_mutex.ReleaseMutex(); } catch { }
                     local_mutex.Close();
                 }
                 catch { }

@@ -127,7 +127,7 @@ namespace ZensaLix
             }
             catch (Exception exep)
             {
-                local_devicehandle.CloseConnection();
+                local_devicehandle?.CloseConnection();
                 throw new InvalidOperationException("Creating reader object failed", exep);
             }
         }
@@ -237,7 +237,7 @@ namespace ZensaLix
             }
             catch (Exception exep)
             {
-                local_devicehandle.CloseConnection();
+                local_devicehandle?.CloseConnection();
                 throw new InvalidOperationException("Could not set up reader object", exep);
             }
 
