@@ -106,13 +106,22 @@ public class M1ReaderTests
             Assert.Null(Record.Exception(() => reader.ReadSingleTagId(TagType.TagItHF)));
             Assert.Equal(new[] { "TagItHF A1B2C3D4" }, Helpers.Fetched(reader));
 
-            // The same tag again and again.
+            // The same tag again and again (ReadSingleTagId signalled completed too).
+            completed.Reset();
             read = 0;
             reader.ReadTagIdsContinuously(TagType.ICodeSL1);
             Helpers.WaitFor(() => read >= 3);
             reader.CancelContinuousTagIdRead();
             Assert.True(completed.WaitOne(5000));
             Assert.All(Helpers.Fetched(reader), id => Assert.Equal("ICodeSL1 E0040000AABBCCDD", id));
+
+            // Another type's loop right after that one: only its own tags.
+            read = 0;
+            reader.ReadTagIdsContinuously(TagType.TagItHF);
+            Helpers.WaitFor(() => read >= 3);
+            reader.CancelContinuousTagIdRead();
+            Assert.True(completed.WaitOne(5000));
+            Assert.All(Helpers.Fetched(reader), id => Assert.Equal("TagItHF A1B2C3D4", id));
             Assert.Equal("No exception has occurred", reader.AsynchronousException().Message);
         });
     }

@@ -40,6 +40,12 @@ public class MlxReaderTests
             {
                 string pty = Path.Combine(Path.GetTempPath(), "deskid-" + sim.Port);
                 socat = Helpers.Pty(sim, pty);
+                // Closed and opened again at once on the same line, it still answers in full; a
+                // read left over on the closed line would race the new one, so a few times.
+                for (int i = 0; i < 5; i++)
+                {
+                    new DeskID_ISO(pty).Close();
+                }
                 reader = new DeskID_ISO(pty);
             }
             else

@@ -21,6 +21,7 @@ namespace CommunicationInterfaces
         private readonly StringBuilder _received = new StringBuilder();
         private Stream _input;
         private Stream _output;
+        private Thread _pump;
         private string _newline = "\r";
         private bool _closed;
         private bool _lost;
@@ -32,9 +33,9 @@ namespace CommunicationInterfaces
         {
             _input = input;
             _output = output;
-            Thread pump = new Thread(Pump);
-            pump.IsBackground = true;
-            pump.Start();
+            _pump = new Thread(Pump);
+            _pump.IsBackground = true;
+            _pump.Start();
         }
 
         /// <summary>
@@ -177,6 +178,12 @@ namespace CommunicationInterfaces
             catch { }
             try { _input.Close(); }
             catch { }
+            // A read still waiting on the old handle would take the first reply meant for the next
+            // link on this port.
+            if (Thread.CurrentThread != _pump)
+            {
+                _pump.Join();
+            }
         }
 
         public virtual void setBaudRate(int baudRate)

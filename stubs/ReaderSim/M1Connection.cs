@@ -16,8 +16,9 @@ namespace ReaderSim
             { "ISO15693", 1 }, { "ICodeSL1", 2 }, { "TagItHF", 3 }, { "ISO14443A", 4 }, { "PicoTag", 6 }
         };
 
-        // A loop streams tag lines.
-        private bool _looping;
+        // The thread of the running loop, which streams tag lines; a loop whose thread is no
+        // longer this one ends.
+        private Thread _loop;
 
         public M1Connection(Simulator sim, NetworkStream stream)
             : base(sim, stream)
@@ -50,9 +51,9 @@ namespace ReaderSim
                 }
                 Sim.Received.Add(frame);
                 // In loop mode any frame ends the loop and is not run; the ack is the last line.
-                if (_looping)
+                if (_loop != null)
                 {
-                    _looping = false;
+                    _loop = null;
                     Reply("9C");
                     continue;
                 }
@@ -70,7 +71,7 @@ namespace ReaderSim
         {
             lock (Sim)
             {
-                _looping = false;
+                _loop = null;
             }
         }
 
@@ -146,11 +147,10 @@ namespace ReaderSim
             if ((flags & 0x01) != 0)
             {
                 Reply("1C");
-                _looping = true;
                 bool unique = (flags & 0x02) != 0;
-                Thread loop = new Thread(() => Loop(type, afi, unique));
-                loop.IsBackground = true;
-                loop.Start();
+                _loop = new Thread(() => Loop(type, afi, unique));
+                _loop.IsBackground = true;
+                _loop.Start();
             }
             else if ((flags & 0x02) != 0)
             {
@@ -178,7 +178,7 @@ namespace ReaderSim
             {
                 lock (Sim)
                 {
-                    if (!_looping)
+                    if (_loop != Thread.CurrentThread)
                     {
                         return;
                     }
