@@ -84,6 +84,22 @@ public class UpdateDialogTests : IDisposable
     }
 
     [Fact]
+    public void WithoutAVersionOverviewTheFirmwareDialogListsNothing()
+    {
+        // A failed check leaves no overview in the program's folder.
+        File.Delete(Path.Combine(_cwd, "FirmwareVersions.xml"));
+        OnUiThread(() =>
+        {
+            using (Simulator sim = Helpers.Sim("QuasarMX"))
+            using (ReaderControl2.ReaderControl2 main = Connect(sim))
+            {
+                InDialog<ReaderControl2.ReaderFWUpdate>(main, "buttonFWUpdate", dialog => Assert.Empty(Items(Find<ComboBox>(dialog, "comboBoxAvailableFW"))));
+                main.Close();
+            }
+        });
+    }
+
+    [Fact]
     public void TheSoftwareDialogListsInstalledAndOnlineVersions()
     {
         string bin = Path.GetDirectoryName(_cwd);

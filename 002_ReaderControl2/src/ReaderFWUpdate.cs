@@ -42,12 +42,11 @@ namespace ReaderControl2
                 XmlSerializer xreader = new XmlSerializer(fu.GetType());
                 fu = (FWVersionsuebersicht)xreader.Deserialize(sr);
                 sr.Close();
+                FilterFWVersions();
             }
             catch
             {
             }
-
-            FilterFWVersions();
         }
 
         /// <summary>
