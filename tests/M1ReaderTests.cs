@@ -106,22 +106,18 @@ public class M1ReaderTests
             Assert.Null(Record.Exception(() => reader.ReadSingleTagId(TagType.TagItHF)));
             Assert.Equal(new[] { "TagItHF A1B2C3D4" }, Helpers.Fetched(reader));
 
-            // The same tag again and again (ReadSingleTagId signalled completed too).
+            // The same tag again and again; another type's loop right after that one delivers
+            // only its own tags (ReadSingleTagId signalled completed too).
             completed.Reset();
-            read = 0;
-            reader.ReadTagIdsContinuously(TagType.ICodeSL1);
-            Helpers.WaitFor(() => read >= 3);
-            reader.CancelContinuousTagIdRead();
-            Assert.True(completed.WaitOne(5000));
-            Assert.All(Helpers.Fetched(reader), id => Assert.Equal("ICodeSL1 E0040000AABBCCDD", id));
-
-            // Another type's loop right after that one: only its own tags.
-            read = 0;
-            reader.ReadTagIdsContinuously(TagType.TagItHF);
-            Helpers.WaitFor(() => read >= 3);
-            reader.CancelContinuousTagIdRead();
-            Assert.True(completed.WaitOne(5000));
-            Assert.All(Helpers.Fetched(reader), id => Assert.Equal("TagItHF A1B2C3D4", id));
+            foreach (string expected in new[] { "ICodeSL1 E0040000AABBCCDD", "TagItHF A1B2C3D4" })
+            {
+                read = 0;
+                reader.ReadTagIdsContinuously(expected.StartsWith("ICodeSL1") ? TagType.ICodeSL1 : TagType.TagItHF);
+                Helpers.WaitFor(() => read >= 3);
+                reader.CancelContinuousTagIdRead();
+                Assert.True(completed.WaitOne(5000));
+                Assert.All(Helpers.Fetched(reader), id => Assert.Equal(expected, id));
+            }
             Assert.Equal("No exception has occurred", reader.AsynchronousException().Message);
         });
     }
