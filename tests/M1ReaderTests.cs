@@ -34,6 +34,7 @@ public class M1ReaderTests
     [InlineData(ReaderType.QuasarSR)]
     public void BothModelsConnect(ReaderType type)
     {
+        Func<string, int, M1Reader> open = (ip, tcpPort) => type == ReaderType.QuasarSR ? (M1Reader)new QuasarSR(ip, tcpPort) : new QuasarMR1(ip, tcpPort);
         string address;
         int port;
         using (Simulator sim = Helpers.Sim(type.ToString()))
@@ -41,7 +42,7 @@ public class M1ReaderTests
             address = sim.Address;
             port = sim.Port;
             sim.Serial = "0BADCAFE";
-            M1Reader reader = type == ReaderType.QuasarSR ? (M1Reader)new QuasarSR(sim.Address, sim.Port) : new QuasarMR1(sim.Address, sim.Port);
+            M1Reader reader = open(sim.Address, sim.Port);
             Assert.Equal(type, reader.GetReaderType());
             Assert.Equal("0BADCAFE", reader.ReaderSerialNumber());
             Assert.Equal("M1", reader.GetFirmwareversion());
@@ -50,7 +51,7 @@ public class M1ReaderTests
             reader.Close();
         }
         // Where no reader listens, the constructor says what failed.
-        InvalidOperationException e = Assert.Throws<InvalidOperationException>(() => type == ReaderType.QuasarSR ? (M1Reader)new QuasarSR(address, port) : new QuasarMR1(address, port));
+        InvalidOperationException e = Assert.Throws<InvalidOperationException>(() => open(address, port));
         Assert.Equal("Creating reader object failed", e.Message);
         Assert.IsType<SocketException>(e.InnerException);
     }
