@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using ReaderSim;
 using Xunit;
 using ZensaLix;
@@ -54,6 +56,20 @@ public class M1ReaderTests
         InvalidOperationException e = Assert.Throws<InvalidOperationException>(() => open(address, port));
         Assert.Equal("Creating reader object failed", e.Message);
         Assert.IsType<SocketException>(e.InnerException);
+
+        // Where the reader never answers, the constructor gives up after a few read timeouts.
+        TcpListener silent = new TcpListener(IPAddress.Parse(address), port);
+        silent.Start();
+        try
+        {
+            AggregateException failed = Assert.Throws<AggregateException>(() => Task.Run(() => open(address, port)).Wait(10000));
+            Assert.Equal("Creating reader object failed", failed.InnerException.Message);
+            Assert.IsType<TimeoutException>(failed.InnerException.InnerException);
+        }
+        finally
+        {
+            silent.Stop();
+        }
     }
 
     [Fact]
@@ -120,6 +136,12 @@ public class M1ReaderTests
                 Assert.All(Helpers.Fetched(reader), id => Assert.Equal(expected, id));
             }
             Assert.Equal("No exception has occurred", reader.AsynchronousException().Message);
+
+            // Cancelled at once, before its worker runs, the loop ends all the same.
+            reader.ReadTagIdsContinuously(TagType.TagItHF);
+            reader.CancelContinuousTagIdRead();
+            Assert.True(completed.WaitOne(5000));
+            Assert.Null(Record.Exception(() => reader.ReadSingleTagId(TagType.TagItHF)));
         });
     }
 

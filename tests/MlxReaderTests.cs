@@ -144,6 +144,12 @@ public class MlxReaderTests
             Helpers.WaitFor(() => !reader.IsBusy());
             // It asks for new tags only, so the tag comes once.
             Assert.Equal(new[] { "E004010012345678" }, Fetched(reader));
+
+            // Cancelled at once, before its worker runs, it ends all the same.
+            completed.Reset();
+            reader.ReadTagIdsRepeatedly(Iso);
+            reader.CancelContinuousTagIdRead();
+            Assert.True(completed.WaitOne(5000));
         });
     }
 
@@ -223,6 +229,10 @@ public class MlxReaderTests
 
             e = Assert.Throws<InvalidOperationException>(() => reader.ReadDataFromTag(Tag("E0040100FFFFFFFF"), 0, 1));
             Assert.Contains("No tag found", e.InnerException.Message);
+
+            // An ID cut short is refused by the reader, and no block is taken as read.
+            e = Assert.Throws<InvalidOperationException>(() => reader.ReadDataFromTag(Tag("E00401001234567"), 0, 1));
+            Assert.Contains("Reading data failed", e.InnerException.Message);
         });
     }
 
@@ -237,6 +247,8 @@ public class MlxReaderTests
             Assert.Contains("The specified tag block is locked and its contents cannot be changed", e.InnerException.Message);
             e = Assert.Throws<InvalidOperationException>(() => reader.LockTagBlock(2, Tag("E004010012345678")));
             Assert.Contains("already locked", e.InnerException.Message);
+            e = Assert.Throws<InvalidOperationException>(() => reader.LockTagBlock(3, Tag("E00401001234567")));
+            Assert.Contains("Locking block failed", e.InnerException.Message);
             reader.WriteDataOnTag(Tag("E004010012345678"), "FREE", 3);
             Assert.Equal("KEEP", System.Text.Encoding.ASCII.GetString(sim.Tags[0].Blocks[2]));
         });
@@ -268,6 +280,10 @@ public class MlxReaderTests
         SimTag tag = new SimTag("E004010012345678");
         WithQuasarMX(new[] { tag }, (sim, reader) =>
         {
+            // The write sets the tag type it is given, with the field on too.
+            Run(reader, "WriteBlock", () => reader.WriteDataOnTagsContinuously("WXYZ", 3, TagType.ISO15693ASK10), reader.CancelContinuousWriteData);
+            Assert.Equal("SRI SS 10", sim.Received.FindLast(c => c.StartsWith("SRI SS")));
+
             // With the field switched off after each job, each job sets its tag type again.
             reader.RFFieldEnabled(false);
             Run(reader, "WriteBlock", () => reader.WriteDataOnTagsContinuously("WXYZ", 3, TagType.ISO15693ASK10), reader.CancelContinuousWriteData);
@@ -299,6 +315,12 @@ public class MlxReaderTests
         Assert.True(done.WaitOne(5000), item + " did not happen");
         cancel();
         Assert.True(completed.WaitOne(5000), item + " did not complete");
+        Helpers.WaitFor(() => !reader.IsBusy());
+        // Cancelled at once, before its worker runs, it ends all the same.
+        completed.Reset();
+        start();
+        cancel();
+        Assert.True(completed.WaitOne(5000), item + " did not end when cancelled at once");
         Helpers.WaitFor(() => !reader.IsBusy());
     }
 

@@ -167,7 +167,8 @@ namespace ZensaLix
             catch (Exception e)
             {
                 //Clean up our none/bad leftovers
-                try { local_devicehandle.send("RST\r"); local_devicehandle.sendRequest("RST"); local_devicehandle.CloseConnection(); } catch { }
+                try { local_devicehandle.send("RST\r"); local_devicehandle.sendRequest("RST"); } catch { }
+                try { local_devicehandle.CloseConnection(); } catch { }
                 try { local_mutex.ReleaseMutex(); } catch { }
                 try { local_mutex.Close(); } catch { }
                 throw new InvalidOperationException("DeskID_ISO(string): Reader object could not be created", e); //Pass the exception on to the application
@@ -304,7 +305,8 @@ namespace ZensaLix
             catch (Exception e)
             {
                 //Clean up our none/bad leftovers
-                try { local_devicehandle.send("RST\r"); local_devicehandle.sendRequest("RST"); local_devicehandle.CloseConnection(); } catch { }
+                try { local_devicehandle.send("RST\r"); local_devicehandle.sendRequest("RST"); } catch { }
+                try { local_devicehandle.CloseConnection(); } catch { }
                 try { local_mutex.ReleaseMutex(); } catch { }
                 try { local_mutex.Close(); } catch { }
                 throw new InvalidOperationException("DeskID_ISO(USBDevice): Reader object could not be created", e); //Pass the exception on to the application

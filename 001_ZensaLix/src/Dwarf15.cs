@@ -174,7 +174,8 @@ namespace ZensaLix
             catch (Exception e)
             {
                 //Clean up our none/bad leftovers
-                try { local_devicehandle.send("RST\r"); local_devicehandle.sendRequest("RST"); local_devicehandle.CloseConnection(); } catch { }
+                try { local_devicehandle.send("RST\r"); local_devicehandle.sendRequest("RST"); } catch { }
+                try { local_devicehandle.CloseConnection(); } catch { }
                 try { local_mutex.ReleaseMutex(); } catch { }
                 try { local_mutex.Close(); } catch { }
                 throw new InvalidOperationException("Dwarf15(string, int): Reader object could not be created", e); //Pass the exception on to the application
@@ -319,7 +320,8 @@ namespace ZensaLix
             catch (Exception e)
             {
                 //Clean up our none/bad leftovers
-                try { local_devicehandle.send("RST\r"); local_devicehandle.sendRequest("RST"); local_devicehandle.CloseConnection(); } catch { }
+                try { local_devicehandle.send("RST\r"); local_devicehandle.sendRequest("RST"); } catch { }
+                try { local_devicehandle.CloseConnection(); } catch { }
                 try { local_mutex.ReleaseMutex(); } catch { }
                 try { local_mutex.Close(); } catch { }
                 throw new InvalidOperationException("Dwarf15(string): Reader object could not be created", e); //Pass the exception on to the application
@@ -460,7 +462,8 @@ namespace ZensaLix
             catch (Exception e)
             {
                 //Clean up our none/bad leftovers
-                try { local_devicehandle.send("RST\r"); local_devicehandle.sendRequest("RST"); local_devicehandle.CloseConnection(); } catch { }
+                try { local_devicehandle.send("RST\r"); local_devicehandle.sendRequest("RST"); } catch { }
+                try { local_devicehandle.CloseConnection(); } catch { }
                 try { local_mutex.ReleaseMutex(); } catch { }
                 try { local_mutex.Close(); } catch { }
                 throw new InvalidOperationException("Dwarf15(USBDevice): Reader object could not be created", e); //Pass the exception on to the application

@@ -21,6 +21,11 @@ namespace ZensaLix
         internal string _hardwareVersion = "unknown";
         internal int _numberInputPins = 4;
         internal int _numberOutputPins = 4;
+        /// <summary>
+        /// How many read timeouts a constructor waits through for the reader's first answer before
+        /// it gives up on a reader that never answers.
+        /// </summary>
+        internal const int InitReadTimeouts = 3;
         protected internal ReaderType local_readerType = ReaderType.QuasarMR1;
 
         //predefined events
@@ -611,10 +616,9 @@ namespace ZensaLix
                     RfidTag tag = new RfidTag(tagType);
                     tag.TagId = reading;
                     tag.Afi = afi;
-                    // _TagQueue is a plain Queue written here and by the worker threads without
-                    // the lock, so callers should drain it with FetchNextTag only while no read is
-                    // running.
-                    _TagQueue.Enqueue(tag);
+                    // _TagQueue is written here and by the worker threads while callers drain it,
+                    // so every access locks the queue itself.
+                    lock (_TagQueue) { _TagQueue.Enqueue(tag); }
                     if (TagIdReadEvent != null)
                     {
                         TagIdReadEvent(this, new EventArgs());
@@ -692,7 +696,7 @@ namespace ZensaLix
                     }
                     RfidTag tag = new RfidTag(tagType);
                     tag.TagId = reading;
-                    _TagQueue.Enqueue(tag);
+                    lock (_TagQueue) { _TagQueue.Enqueue(tag); }
                     if (TagIdReadEvent != null)
                     {
                         TagIdReadEvent(this, new EventArgs());
@@ -738,6 +742,7 @@ namespace ZensaLix
                 // The starter takes the lock only to set shared fields and start the thread. It
                 // releases the lock before the worker's own 50 ms TryEnter, which can fail if
                 // another caller grabs the lock in between and then reports "Reader was busy".
+                _continueRead = true;
                 _AsyncRead = new Thread(new ThreadStart(_AsyncSCReaderMethod));
                 _AsyncRead.IsBackground = true;
                 _AsyncRead.Start();
@@ -763,6 +768,7 @@ namespace ZensaLix
                 _TagType = tagType;
                 _AFIFlag = false;
                 _AFI_Async = 0;
+                _continueRead = true;
                 _AsyncRead = new Thread(new ThreadStart(_AsyncSCReaderMethod));
                 _AsyncRead.IsBackground = true;
                 _AsyncRead.Start();
@@ -792,6 +798,7 @@ namespace ZensaLix
                 // _AsyncSCReaderMethod always builds its command without the extra 8 added by
                 // ONTFlag.
                 _ONT = false;
+                _continueRead = true;
                 _AsyncRead = new Thread(new ThreadStart(_AsyncSCReaderMethod));
                 _AsyncRead.IsBackground = true;
                 _AsyncRead.Start();
@@ -818,6 +825,7 @@ namespace ZensaLix
                 _AFI_Async = 0;
                 _TagType = tagType;
                 _ONT = false;
+                _continueRead = true;
                 _AsyncRead = new Thread(new ThreadStart(_AsyncSCReaderMethod));
                 _AsyncRead.IsBackground = true;
                 _AsyncRead.Start();
@@ -893,6 +901,7 @@ namespace ZensaLix
                 _TagType = tagType;
                 _AFIFlag = true;
                 _AFI_Async = afi;
+                _continueRead = true;
                 _AsyncRead = new Thread(new ThreadStart(_AsyncURReaderMethod));
                 _AsyncRead.IsBackground = true;
                 _AsyncRead.Start();
@@ -918,6 +927,7 @@ namespace ZensaLix
                 _TagType = tagType;
                 _AFIFlag = false;
                 _AFI_Async = 0;
+                _continueRead = true;
                 _AsyncRead = new Thread(new ThreadStart(_AsyncURReaderMethod));
                 _AsyncRead.IsBackground = true;
                 _AsyncRead.Start();
@@ -943,6 +953,7 @@ namespace ZensaLix
                 _TagType = tagType;
                 _AFIFlag = true;
                 _AFI_Async = afi;
+                _continueRead = true;
                 _AsyncRead = new Thread(new ThreadStart(_AsyncUCReaderMethod));
                 _AsyncRead.IsBackground = true;
                 _AsyncRead.Start();
@@ -968,6 +979,7 @@ namespace ZensaLix
                 _TagType = tagType;
                 _AFIFlag = false;
                 _AFI_Async = 0;
+                _continueRead = true;
                 _AsyncRead = new Thread(new ThreadStart(_AsyncUCReaderMethod));
                 _AsyncRead.IsBackground = true;
                 _AsyncRead.Start();
@@ -1030,7 +1042,7 @@ namespace ZensaLix
                 }
                 if (reading.StartsWith("24") && _checkCRC(reading))
                 {
-                    _BlockQueue.Enqueue(reading.Substring(2, (reading.Length - 6)));
+                    lock (_BlockQueue) { _BlockQueue.Enqueue(reading.Substring(2, (reading.Length - 6))); }
                     if (ReadBlockEvent != null)
                     {
                         ReadBlockEvent(this, new EventArgs());
@@ -1160,7 +1172,7 @@ namespace ZensaLix
         {
             try
             {
-                return (_BlockQueue.Dequeue());
+                lock (_BlockQueue) { return (_BlockQueue.Dequeue()); }
             }
             catch (Exception e)
             {
@@ -1170,7 +1182,7 @@ namespace ZensaLix
 
         public void EmptyBlockQueue()
         {
-            _BlockQueue.Clear();
+            lock (_BlockQueue) { _BlockQueue.Clear(); }
         }
 
         public void WriteDataOnTag(RfidTag tag, string data, int startBlock)
@@ -1441,7 +1453,7 @@ namespace ZensaLix
         {
             try
             {
-                return (_TagQueue.Dequeue());
+                lock (_TagQueue) { return (_TagQueue.Dequeue()); }
             }
             catch (Exception e)
             {
@@ -1451,7 +1463,7 @@ namespace ZensaLix
 
         public void EmptyTagQueue()
         {
-            _TagQueue.Clear();
+            lock (_TagQueue) { _TagQueue.Clear(); }
         }
 
         // =============================================================================================================
@@ -1478,7 +1490,6 @@ namespace ZensaLix
             }
             try
             {
-                _continueRead = true;
                 RfidTag tag;
                 TagType tagType;
                 string tagData;
@@ -1553,7 +1564,7 @@ namespace ZensaLix
                             tag = new RfidTag(tagType);
                             tag.TagId = tagData;
                             tag.Afi = afi;
-                            _TagQueue.Enqueue(tag);
+                            lock (_TagQueue) { _TagQueue.Enqueue(tag); }
                             if (TagIdReadEvent != null)
                             {
                                 TagIdReadEvent(this, new EventArgs());
@@ -1702,7 +1713,7 @@ namespace ZensaLix
                         tag = new RfidTag(tagType);
                         tag.TagId = tagData;
                         tag.Afi = afi;
-                        _TagQueue.Enqueue(tag);
+                        lock (_TagQueue) { _TagQueue.Enqueue(tag); }
                         if (TagIdReadEvent != null)
                         {
                             TagIdReadEvent(this, new EventArgs());
@@ -1778,7 +1789,6 @@ namespace ZensaLix
             {
                 bool cancelDone = true;
 
-                this._continueRead = true;
                 bool AFIFlag = _AFIFlag;
                 byte afi = _AFI_Async;
                 bool RFFlag = _RF_Flag;
@@ -1799,9 +1809,9 @@ namespace ZensaLix
                 local_devicehandle.send("\r" + toSend + _computeCRC(toSend) + "\r");
                 string reply = "";
                 innerLoop = true;
-                // Waiting for the start acknowledgment also ends if a cancel arrives. In that case
-                // reply is still empty and the check below reports it as unexpected.
-                while (innerLoop && _continueRead)
+                // Waiting for the start acknowledgment goes on through a cancel; the loop below
+                // then sends the cancel once the reader has started.
+                while (innerLoop)
                 {
                     try
                     {
@@ -1881,7 +1891,7 @@ namespace ZensaLix
                             RfidTag tag = new RfidTag(tagType);
                             tag.TagId = tagData;
                             tag.Afi = afi;
-                            _TagQueue.Enqueue(tag);
+                            lock (_TagQueue) { _TagQueue.Enqueue(tag); }
                             if (TagIdReadEvent != null)
                             {
                                 TagIdReadEvent(this, new EventArgs());
@@ -1965,7 +1975,6 @@ namespace ZensaLix
             {
                 bool cancelDone = true;
 
-                this._continueRead = true;
                 bool AFIFlag = _AFIFlag;
                 byte afi = _AFI_Async;
                 bool ONTFlag = _ONT;
@@ -1986,7 +1995,7 @@ namespace ZensaLix
                 local_devicehandle.send("\r" + toSend + _computeCRC(toSend) + "\r");
                 string reply = "";
                 innerLoop = true;
-                while (innerLoop && _continueRead)
+                while (innerLoop)
                 {
                     try
                     {
@@ -2061,7 +2070,7 @@ namespace ZensaLix
                             RfidTag tag = new RfidTag(tagType);
                             tag.TagId = tagData;
                             tag.Afi = afi;
-                            _TagQueue.Enqueue(tag);
+                            lock (_TagQueue) { _TagQueue.Enqueue(tag); }
                             if (TagIdReadEvent != null)
                             {
                                 TagIdReadEvent(this, new EventArgs());

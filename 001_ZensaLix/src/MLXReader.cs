@@ -799,8 +799,8 @@ namespace ZensaLix
             }
             try
             {
-                // A reset is sent before the connection closes; any failure in this sequence is
-                // ignored.
+                // A reset is sent before the connection closes; when a step fails, the connection
+                // and the mutex are still let go.
                 local_devicehandle.sendRequest("RST");
                 local_devicehandle.CloseConnection();
                 local_mutex.ReleaseMutex();
@@ -808,6 +808,8 @@ namespace ZensaLix
             }
             catch
             {
+                try { local_devicehandle.CloseConnection(); } catch { }
+                try { local_mutex.ReleaseMutex(); local_mutex.Close(); } catch { }
             }
         }
         #endregion
@@ -937,7 +939,7 @@ namespace ZensaLix
                 {
                     throw new InvalidOperationException("LockTagBlock(int, RfidTag): No tag found!");
                 }
-                else if (currentanswer.answerstrings.Count == 4)
+                else if (currentanswer.answerstrings.Count == 4 && currentanswer.answerstrings[0].Contains("TDT"))
                 {
                     if (!currentanswer.answerstrings[1].Contains("0078F0"))
                     {
@@ -953,6 +955,10 @@ namespace ZensaLix
                     {
                         throw new InvalidOperationException("LockTagBlock(int, RfidTag): Tag collision detected!");
                     }
+                }
+                else
+                {
+                    throw new InvalidOperationException("LockTagBlock(int, RfidTag): Locking block failed");
                 }
                 // When _RF_Flag is false the field is switched off after each command, and a
                 // missing "OK!" counts as a failure.
@@ -1047,7 +1053,7 @@ namespace ZensaLix
                 {
                     throw new InvalidOperationException("LockTagBlock(int): No tag found!");
                 }
-                else if (currentanswer.answerstrings.Count == 4)
+                else if (currentanswer.answerstrings.Count == 4 && currentanswer.answerstrings[0].Contains("TDT"))
                 {
                     if (!currentanswer.answerstrings[1].Contains("0078F0"))
                     {
@@ -1061,6 +1067,10 @@ namespace ZensaLix
                     {
                         throw new InvalidOperationException("LockTagBlock(int): Tag collision detected!");
                     }
+                }
+                else
+                {
+                    throw new InvalidOperationException("LockTagBlock(int): Locking block failed");
                 }
 
                 if (!this._RF_Flag)
@@ -1138,6 +1148,9 @@ namespace ZensaLix
                 // These fields hand the parameters to the worker thread; launching a second job
                 // before the worker has read them replaces them.
                 _lockBlock = block;
+                // The flag is set before the worker starts, so a cancel made right after this call
+                // is not lost.
+                this._continueLockBlock = true;
                 _AsyncLockBlock = new Thread(_AsyncLockBlockMethod);
                 _AsyncLockBlock.IsBackground = true;
                 _AsyncLockBlock.Start();
@@ -1219,7 +1232,7 @@ namespace ZensaLix
                     newTag.Afi = afi;
                     // Found tags are queued and signalled one event each; callers collect them
                     // with FetchNextTag.
-                    _TagQueue.Enqueue(newTag);
+                    lock (_TagQueue) { _TagQueue.Enqueue(newTag); }
                     if (TagIdReadEvent != null)
                     {
                         TagIdReadEvent(this, new EventArgs());
@@ -1296,7 +1309,7 @@ namespace ZensaLix
                     }
                     RfidTag newTag = new RfidTag(tagType);
                     newTag.TagId = currentanswer.answerstrings[i];
-                    _TagQueue.Enqueue(newTag);
+                    lock (_TagQueue) { _TagQueue.Enqueue(newTag); }
                     if (TagIdReadEvent != null)
                     {
                         TagIdReadEvent(this, new EventArgs());
@@ -1856,6 +1869,8 @@ namespace ZensaLix
         /// </summary>
         public void CancelContinuousTagIdRead()
         {
+            // _CNR is cleared too, so a worker that has not started yet runs one round only.
+            _CNR = false;
             _continueRead = false;
             if (local_mutex.WaitOne(200))
             {
@@ -1905,13 +1920,13 @@ namespace ZensaLix
                 }
                 throw new ArgumentOutOfRangeException("numberBlocks", "ReadDataFromTag(RfidTag, int, int): Number of Blocks to read must be at least 1!");
             }
-            if (numberBlocks > 255)
+            if (numberBlocks > 255 || startBlock + numberBlocks > 256)
             {
                 if (ReadBlockCompletedEvent != null)
                 {
                     ReadBlockCompletedEvent(this, new EventArgs());
                 }
-                throw new ArgumentOutOfRangeException("numberBlocks", "ReadDataFromTag(RfidTag, int, int): Number of Blocks to read must be less than 256!");
+                throw new ArgumentOutOfRangeException("numberBlocks", "ReadDataFromTag(RfidTag, int, int): Number of Blocks to read must be less than 256 and may not go past block 255!");
             }
             if (!local_mutex.WaitOne(50))
             {
@@ -1931,8 +1946,8 @@ namespace ZensaLix
                 StringBuilder builder = new StringBuilder();
                 for (int i = 0; i < numberBlocks; i++)
                 {
-                    // Block numbers are sent in two hex digits, so startBlock + i above 255 sends
-                    // three digits.
+                    // Block numbers are sent in two hex digits; the checks above keep startBlock + i
+                    // at 255 or below.
                     local_devicehandle.sendRequest("REQ 2220" + tag._TagID + (startBlock + i).ToString("X2") + " CRC");
                     currentanswer = local_devicehandle.readAnswer();
                     if (currentanswer.answerstrings.Count == 4 && currentanswer.answerstrings[0].Contains("TDT") && currentanswer.answerstrings[1].StartsWith("00") && currentanswer.answerstrings[2].Contains("COK") && currentanswer.answerstrings[3].Contains("NCL"))
@@ -1958,7 +1973,7 @@ namespace ZensaLix
                     {
                         throw new InvalidOperationException("ReadDataFromTag(RfidTag, int, int): No tag found!");
                     }
-                    else if (currentanswer.answerstrings.Count == 4)
+                    else if (currentanswer.answerstrings.Count == 4 && currentanswer.answerstrings[0].Contains("TDT"))
                     {
                         if (!currentanswer.answerstrings[1].StartsWith("00"))
                         {
@@ -1973,9 +1988,13 @@ namespace ZensaLix
                             throw new InvalidOperationException("ReadDataFromTag(RfidTag, int, int): Tag collision detected!");
                         }
                     }
+                    else
+                    {
+                        throw new InvalidOperationException("ReadDataFromTag(RfidTag, int, int): Reading data failed");
+                    }
                 }
                 // The whole range is queued as one string for FetchNextBlock.
-                _BlockQueue.Enqueue(builder.ToString());
+                lock (_BlockQueue) { _BlockQueue.Enqueue(builder.ToString()); }
                 if (ReadBlockEvent != null)
                 {
                     ReadBlockEvent(this, new EventArgs());
@@ -2066,13 +2085,13 @@ namespace ZensaLix
                 }
                 throw new ArgumentOutOfRangeException("numberBlocks", "ReadDataFromTag(RfidTag, int, int, byte[]): Number of Blocks to read must be at least 1!");
             }
-            if (numberBlocks > 255)
+            if (numberBlocks > 255 || startBlock + numberBlocks > 256)
             {
                 if (ReadBlockCompletedEvent != null)
                 {
                     ReadBlockCompletedEvent(this, new EventArgs());
                 }
-                throw new ArgumentOutOfRangeException("numberBlocks", "ReadDataFromTag(RfidTag, int, int, byte[]): Number of Blocks to read must be less than 256!");
+                throw new ArgumentOutOfRangeException("numberBlocks", "ReadDataFromTag(RfidTag, int, int, byte[]): Number of Blocks to read must be less than 256 and may not go past block 255!");
             }
             if (!local_mutex.WaitOne(50))
             {
@@ -2113,7 +2132,7 @@ namespace ZensaLix
                     {
                         throw new InvalidOperationException("ReadDataFromTag(RfidTag, int, int, byte[]): No tag found!");
                     }
-                    else if (currentanswer.answerstrings.Count == 4)
+                    else if (currentanswer.answerstrings.Count == 4 && currentanswer.answerstrings[0].Contains("TDT"))
                     {
                         if (!currentanswer.answerstrings[1].StartsWith("00"))
                         {
@@ -2127,6 +2146,10 @@ namespace ZensaLix
                         {
                             throw new InvalidOperationException("ReadDataFromTag(RfidTag, int, int, byte[]): Tag collision detected!");
                         }
+                    }
+                    else
+                    {
+                        throw new InvalidOperationException("ReadDataFromTag(RfidTag, int, int, byte[]): Reading data failed");
                     }
                 }
                 if (!this._RF_Flag)
@@ -2208,13 +2231,13 @@ namespace ZensaLix
                 }
                 throw new ArgumentOutOfRangeException("numberBlocks", "ReadDataFromTag(int, int): Number of Blocks to read must be at least 1!");
             }
-            if (numberBlocks > 255)
+            if (numberBlocks > 255 || startBlock + numberBlocks > 256)
             {
                 if (ReadBlockCompletedEvent != null)
                 {
                     ReadBlockCompletedEvent(this, new EventArgs());
                 }
-                throw new ArgumentOutOfRangeException("numberBlocks", "ReadDataFromTag(int, int): Number of Blocks to read must be less than 256!");
+                throw new ArgumentOutOfRangeException("numberBlocks", "ReadDataFromTag(int, int): Number of Blocks to read must be less than 256 and may not go past block 255!");
             }
             if (!local_mutex.WaitOne(50))
             {
@@ -2256,7 +2279,7 @@ namespace ZensaLix
                     {
                         throw new InvalidOperationException("ReadDataFromTag(int, int): No tag found!");
                     }
-                    else if (currentanswer.answerstrings.Count == 4)
+                    else if (currentanswer.answerstrings.Count == 4 && currentanswer.answerstrings[0].Contains("TDT"))
                     {
                         if (!currentanswer.answerstrings[1].StartsWith("00"))
                         {
@@ -2271,8 +2294,12 @@ namespace ZensaLix
                             throw new InvalidOperationException("ReadDataFromTag(int, int): Tag collision detected!");
                         }
                     }
+                    else
+                    {
+                        throw new InvalidOperationException("ReadDataFromTag(int, int): Reading data failed");
+                    }
                 }
-                _BlockQueue.Enqueue(builder.ToString());
+                lock (_BlockQueue) { _BlockQueue.Enqueue(builder.ToString()); }
                 if (ReadBlockEvent != null)
                 {
                     ReadBlockEvent(this, new EventArgs());
@@ -2354,13 +2381,13 @@ namespace ZensaLix
                 }
                 throw new ArgumentOutOfRangeException("numberBlocks", "ReadDataFromTag(int, int, byte[]): Number of Blocks to read must be at least 1!");
             }
-            if (numberBlocks > 255)
+            if (numberBlocks > 255 || startBlock + numberBlocks > 256)
             {
                 if (ReadBlockCompletedEvent != null)
                 {
                     ReadBlockCompletedEvent(this, new EventArgs());
                 }
-                throw new ArgumentOutOfRangeException("numberBlocks", "ReadDataFromTag(int, int, byte[]): Number of Blocks to read must be less than 256!");
+                throw new ArgumentOutOfRangeException("numberBlocks", "ReadDataFromTag(int, int, byte[]): Number of Blocks to read must be less than 256 and may not go past block 255!");
             }
             if (!local_mutex.WaitOne(50))
             {
@@ -2401,7 +2428,7 @@ namespace ZensaLix
                     {
                         throw new InvalidOperationException("ReadDataFromTag(int, int, byte[]): No tag found!");
                     }
-                    else if (currentanswer.answerstrings.Count == 4)
+                    else if (currentanswer.answerstrings.Count == 4 && currentanswer.answerstrings[0].Contains("TDT"))
                     {
                         if (!currentanswer.answerstrings[1].StartsWith("00"))
                         {
@@ -2415,6 +2442,10 @@ namespace ZensaLix
                         {
                             throw new InvalidOperationException("ReadDataFromTag(int, int, byte[]): Tag collision detected!");
                         }
+                    }
+                    else
+                    {
+                        throw new InvalidOperationException("ReadDataFromTag(int, int, byte[]): Reading data failed");
                     }
                 }
                 if (!this._RF_Flag)
@@ -2497,6 +2528,7 @@ namespace ZensaLix
             try
             {
                 _readBlock = startBlock;
+                this._continueReadData = true;
                 _AsyncReadData = new Thread(_AsyncReadBlockMethod);
                 _AsyncReadData.IsBackground = true;
                 _AsyncReadData.Start();
@@ -2547,7 +2579,7 @@ namespace ZensaLix
             {
                 // Dequeue on an empty queue throws, which is wrapped here; check ReadBlockEvent
                 // counts, not a catch, to avoid it.
-                return _BlockQueue.Dequeue();
+                lock (_BlockQueue) { return _BlockQueue.Dequeue(); }
             }
             catch (Exception ex)
             {
@@ -2561,7 +2593,7 @@ namespace ZensaLix
         /// </summary>
         public void EmptyBlockQueue()
         {
-            _BlockQueue.Clear();
+            lock (_BlockQueue) { _BlockQueue.Clear(); }
         }
         #endregion
 
@@ -2635,7 +2667,7 @@ namespace ZensaLix
                 }
                 byte[] stringInBytes = Encoding.UTF8.GetBytes(data);
                 StringBuilder builder = new StringBuilder();
-                for (int i = 0; i < numblocks; i++)
+                for (int i = 0; i < numblocks && startBlock + i <= 255; i++)
                 {
                     builder.Remove(0, builder.Length);
                     // Each block is sent as exactly one block of hex, and bytes past the data are
@@ -2828,7 +2860,7 @@ namespace ZensaLix
                 }
                 byte[] stringInBytes = writeBuffer;
                 StringBuilder builder = new StringBuilder();
-                for (int i = 0; i < numblocks; i++)
+                for (int i = 0; i < numblocks && startBlock + i <= 255; i++)
                 {
                     builder.Remove(0, builder.Length);
                     for (int j = 0; j < _computeBlockSize(tag); j++)
@@ -3018,7 +3050,7 @@ namespace ZensaLix
                 }
                 byte[] stringInBytes = Encoding.UTF8.GetBytes(data);
                 StringBuilder builder = new StringBuilder();
-                for (int i = 0; i < numblocks; i++)
+                for (int i = 0; i < numblocks && startBlock + i <= 255; i++)
                 {
                     builder.Remove(0, builder.Length);
                     for (int j = 0; j < 4; j++)
@@ -3206,7 +3238,7 @@ namespace ZensaLix
                 }
                 byte[] stringInBytes = writeBuffer;
                 StringBuilder builder = new StringBuilder();
-                for (int i = 0; i < numblocks; i++)
+                for (int i = 0; i < numblocks && startBlock + i <= 255; i++)
                 {
                     builder.Remove(0, builder.Length);
                     for (int j = 0; j < 4; j++)
@@ -3375,8 +3407,8 @@ namespace ZensaLix
             RfidTag tag = new RfidTag(tagType);
             try
             {
-                // The data is cut or padded to one block by character count, not by UTF-8 byte
-                // count, and padding uses spaces, not zero bytes; the worker then sends these
+                // The data is cut or padded to one block by character count, and padding uses
+                // spaces, not zero bytes; the worker then sends the first block of these
                 // characters' UTF-8 bytes.
                 if (data.Length > _computeBlockSize(tag))
                 {
@@ -3417,6 +3449,7 @@ namespace ZensaLix
             {
                 _writeBlock = startBlock;
                 _TagType = tagType;
+                this._continueWriteData = true;
                 _AsyncWriteData = new Thread(_AsyncWriteBlockMethod);
                 _AsyncWriteData.IsBackground = true;
                 _AsyncWriteData.Start();
@@ -3501,7 +3534,7 @@ namespace ZensaLix
                 {
                     throw new InvalidOperationException("WriteAfi(RfidTag, byte): No tag found!");
                 }
-                else if (currentanswer.answerstrings.Count == 4)
+                else if (currentanswer.answerstrings.Count == 4 && currentanswer.answerstrings[0].Contains("TDT"))
                 {
                     if (!currentanswer.answerstrings[1].Contains("0078F0"))
                     {
@@ -3515,6 +3548,10 @@ namespace ZensaLix
                     {
                         throw new InvalidOperationException("WriteAfi(RfidTag, byte): Tag collision detected!");
                     }
+                }
+                else
+                {
+                    throw new InvalidOperationException("WriteAfi(RfidTag, byte): Writing AFI failed");
                 }
                 if (!this._RF_Flag)
                 {
@@ -3586,7 +3623,7 @@ namespace ZensaLix
                 {
                     throw new InvalidOperationException("WriteAfi(byte): No tag found!");
                 }
-                else if (currentanswer.answerstrings.Count == 4)
+                else if (currentanswer.answerstrings.Count == 4 && currentanswer.answerstrings[0].Contains("TDT"))
                 {
                     if (!currentanswer.answerstrings[1].Contains("0078F0"))
                     {
@@ -3600,6 +3637,10 @@ namespace ZensaLix
                     {
                         throw new InvalidOperationException("WriteAfi(byte): Tag collision detected!");
                     }
+                }
+                else
+                {
+                    throw new InvalidOperationException("WriteAfi(byte): Writing AFI failed");
                 }
                 if (!this._RF_Flag)
                 {
@@ -3655,6 +3696,7 @@ namespace ZensaLix
             try
             {
                 _AsyncAFI = afi;
+                this._continueWriteAFI = true;
                 _AsyncWriteAFI = new Thread(_AsyncWriteAFIMethod);
                 _AsyncWriteAFI.IsBackground = true;
                 _AsyncWriteAFI.Start();
@@ -3737,7 +3779,7 @@ namespace ZensaLix
                 {
                     throw new InvalidOperationException("LockAfi(RfidTag): No tag found!");
                 }
-                else if (currentanswer.answerstrings.Count == 4)
+                else if (currentanswer.answerstrings.Count == 4 && currentanswer.answerstrings[0].Contains("TDT"))
                 {
                     if (!currentanswer.answerstrings[1].Contains("0078F0"))
                     {
@@ -3751,6 +3793,10 @@ namespace ZensaLix
                     {
                         throw new InvalidOperationException("LockAfi(RfidTag): Tag collision detected!");
                     }
+                }
+                else
+                {
+                    throw new InvalidOperationException("LockAfi(RfidTag): Locking AFI failed");
                 }
                 if (!this._RF_Flag)
                 {
@@ -3821,7 +3867,7 @@ namespace ZensaLix
                 {
                     throw new InvalidOperationException("LockAfi(): No tag found!");
                 }
-                else if (currentanswer.answerstrings.Count == 4)
+                else if (currentanswer.answerstrings.Count == 4 && currentanswer.answerstrings[0].Contains("TDT"))
                 {
                     if (!currentanswer.answerstrings[1].Contains("0078F0"))
                     {
@@ -3835,6 +3881,10 @@ namespace ZensaLix
                     {
                         throw new InvalidOperationException("LockAfi(): Tag collision detected!");
                     }
+                }
+                else
+                {
+                    throw new InvalidOperationException("LockAfi(): Locking AFI failed");
                 }
                 if (!this._RF_Flag)
                 {
@@ -3888,6 +3938,7 @@ namespace ZensaLix
             }
             try
             {
+                this._continueLockAFI = true;
                 _AsyncLockAFI = new Thread(_AsyncLockAFIMethod);
                 _AsyncLockAFI.IsBackground = true;
                 _AsyncLockAFI.Start();
@@ -3938,8 +3989,8 @@ namespace ZensaLix
             try
             {
                 // Queue<T> is not thread safe, and worker threads enqueue while the caller
-                // dequeues.
-                return _TagQueue.Dequeue();
+                // dequeues, so every access locks the queue.
+                lock (_TagQueue) { return _TagQueue.Dequeue(); }
             }
             catch (InvalidOperationException e)
             {
@@ -3953,7 +4004,7 @@ namespace ZensaLix
         /// </summary>
         public void EmptyTagQueue()
         {
-            _TagQueue.Clear();
+            lock (_TagQueue) { _TagQueue.Clear(); }
         }
         #endregion
         #region Internal Methods
@@ -4019,7 +4070,7 @@ namespace ZensaLix
                             // starter call made during the loop may change the AFI recorded on
                             // found tags.
                             newTag.Afi = lastAFIuse ? _AFIvalue : (byte)0;
-                            _TagQueue.Enqueue(newTag);
+                            lock (_TagQueue) { _TagQueue.Enqueue(newTag); }
                             if (TagIdReadEvent != null)
                             {
                                 TagIdReadEvent(this, new EventArgs());
@@ -4103,9 +4154,6 @@ namespace ZensaLix
             }
             try
             {
-                // The flag is set only after the mutex is taken, so a cancel that runs before this
-                // point is lost and the loop keeps going.
-                this._continueLockBlock = true;
                 Answer currentanswer;
                 int block = this._lockBlock;
                 if (!this._RF_Flag)
@@ -4220,7 +4268,6 @@ namespace ZensaLix
             }
             try
             {
-                this._continueReadData = true;
                 Answer currentanswer;
                 int block = this._readBlock;
                 if (!this._RF_Flag)
@@ -4236,7 +4283,7 @@ namespace ZensaLix
                     {
                         // One queue entry per reply, so a tag that stays in the field is read and
                         // queued again every round.
-                        _BlockQueue.Enqueue(currentanswer.answerstrings[1].Substring(2, currentanswer.answerstrings[1].Length - 6));
+                        lock (_BlockQueue) { _BlockQueue.Enqueue(currentanswer.answerstrings[1].Substring(2, currentanswer.answerstrings[1].Length - 6)); }
                         if (ReadBlockEvent != null) { ReadBlockEvent(this, new EventArgs()); }
                     }
                     else if (currentanswer.answerstrings.Count == 4)
@@ -4332,20 +4379,20 @@ namespace ZensaLix
             }
             try
             {
-                this._continueWriteData = true;
                 Answer currentanswer;
                 int block = this._writeBlock;
                 string writeString = this._writeData;
-                // The hex is built once and sent every round; it holds the UTF-8 bytes of the text
-                // prepared by the starter, so multibyte characters can make it longer than one
-                // block.
+                // The hex is built once and sent every round; it holds one block of the UTF-8 bytes
+                // of the text prepared by the starter, which has at least that many even where
+                // multibyte characters make the text longer.
                 byte[] stringInBytes = Encoding.UTF8.GetBytes(writeString);
                 StringBuilder builder = new StringBuilder();
-                for (int j = 0; j < stringInBytes.Length; j++)
+                for (int j = 0; j < _computeBlockSize(new RfidTag(_TagType)); j++)
                 {
                     builder.Append(stringInBytes[j].ToString("X2"));
                 }
-                if (!this._RF_Flag)
+                // The tag type handed to the starter is set unless the reader already uses it.
+                if (!this._RF_Flag || this._TagType != this.local_lastTagType)
                 {
                     this._SetTagType(_TagType);
                 }
@@ -4450,7 +4497,6 @@ namespace ZensaLix
             }
             try
             {
-                this._continueWriteAFI = true;
                 Answer currentanswer;
                 byte afi = _AsyncAFI;
                 if (!this._RF_Flag)
@@ -4560,7 +4606,6 @@ namespace ZensaLix
             }
             try
             {
-                this._continueLockAFI = true;
                 Answer currentanswer;
                 if (!this._RF_Flag)
                 {

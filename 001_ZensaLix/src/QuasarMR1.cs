@@ -46,9 +46,10 @@ namespace ZensaLix
 
                 //Read firmware version, also works as first check if the reader object is ready
                 string tmp1 = "";
-                // This loop retries on a read timeout with no limit, so construction blocks until
-                // the reader answers or a non-timeout error escapes to the outer catch.
+                // This loop retries on a read timeout until InitReadTimeouts have passed; the last
+                // timeout, like any other error, escapes to the outer catch.
                 bool received = false;
+                int timeouts = 0;
                 while (received == false)
                 {
                     try
@@ -56,7 +57,7 @@ namespace ZensaLix
                         tmp1 = local_devicehandle.read();
                         received = true;
                     }
-                    catch (System.TimeoutException)
+                    catch (System.TimeoutException) when (++timeouts < InitReadTimeouts)
                     {
 
                     }
@@ -171,6 +172,7 @@ namespace ZensaLix
                 //Read firmware version, also works as first check if the reader object is ready
                 string tmp1 = "";
                 bool received = false;
+                int timeouts = 0;
                 while (received == false)
                 {
                     try
@@ -178,7 +180,7 @@ namespace ZensaLix
                         tmp1 = local_devicehandle.read();
                         received = true;
                     }
-                    catch (System.TimeoutException)
+                    catch (System.TimeoutException) when (++timeouts < InitReadTimeouts)
                     {
 
                     }
@@ -299,8 +301,9 @@ namespace ZensaLix
 
             tmp1 = "";
             received = false;
-            // Timeouts are retried with no limit, while any other read error closes the interface
-            // and aborts construction.
+            int timeouts = 0;
+            // Timeouts are retried until InitReadTimeouts have passed; the last one, like any
+            // other read error, closes the interface and aborts construction.
             while (received == false)
             {
                 try
@@ -308,7 +311,7 @@ namespace ZensaLix
                     tmp1 = local_devicehandle.read();
                     received = true;
                 }
-                catch (System.TimeoutException)
+                catch (System.TimeoutException) when (++timeouts < InitReadTimeouts)
                 {
 
                 }

@@ -40,6 +40,7 @@ namespace ZensaLix
                 //Read firmware version, also works as first check if the reader object is ready
                 string tmp1 = "";
                 bool received = false;
+                int timeouts = 0;
                 while (received == false)
                 {
                     try
@@ -47,7 +48,7 @@ namespace ZensaLix
                         tmp1 = local_devicehandle.read();
                         received = true;
                     }
-                    catch (System.TimeoutException)
+                    catch (System.TimeoutException) when (++timeouts < InitReadTimeouts)
                     {
 
                     }
@@ -154,6 +155,7 @@ namespace ZensaLix
                 //Read firmware version, also works as first check if the reader object is ready
                 string tmp1 = "";
                 bool received = false;
+                int timeouts = 0;
                 while (received == false)
                 {
                     try
@@ -161,7 +163,7 @@ namespace ZensaLix
                         tmp1 = local_devicehandle.read();
                         received = true;
                     }
-                    catch (System.TimeoutException)
+                    catch (System.TimeoutException) when (++timeouts < InitReadTimeouts)
                     {
 
                     }
@@ -275,6 +277,7 @@ namespace ZensaLix
 
             tmp1 = "";
             received = false;
+            int timeouts = 0;
             while (received == false)
             {
                 try
@@ -282,7 +285,7 @@ namespace ZensaLix
                     tmp1 = local_devicehandle.read();
                     received = true;
                 }
-                catch (System.TimeoutException)
+                catch (System.TimeoutException) when (++timeouts < InitReadTimeouts)
                 {
 
                 }
