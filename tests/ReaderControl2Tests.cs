@@ -108,6 +108,12 @@ public class ReaderControl2Tests
         }
     }
 
+    /// <summary>Closes a message box that the next step shows, so that a failing step ends the test instead of waiting.</summary>
+    public static void CloseMessageBox(Form main)
+    {
+        main.BeginInvoke(new MethodInvoker(() => Application.OpenForms.OfType<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList().ForEach(f => f.Close())));
+    }
+
     /// <summary>Lists the tags, opens the read/write window on the first one and runs the body in it.</summary>
     static void WithWRForm(Simulator sim, Action<ReaderControl2.WRForm> body)
     {

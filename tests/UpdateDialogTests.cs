@@ -119,6 +119,17 @@ public class UpdateDialogTests : IDisposable
                     Click(dialog, "buttonUpdateNow");
                     Assert.Equal(new[] { "ReaderControl2 2.0.0.0", "ReaderControl2 2.1.0.0" }, Items(online));
                 });
+                // An overview cut short, as an interrupted download leaves it, lists nothing and
+                // does not keep the next search from replacing it.
+                File.WriteAllText(Path.Combine(_cwd, "SoftwareVersions.xml"), "<Versionsuebersicht>");
+                InDialog<ReaderControl2.SWUpdateConfig>(main, "buttonSWUpdate", dialog =>
+                {
+                    ComboBox online = Find<ComboBox>(dialog, "comboBoxAvailableUpdates");
+                    Assert.Empty(Items(online));
+                    CloseMessageBox(main);
+                    Click(dialog, "buttonUpdateNow");
+                    Assert.Equal(2, Items(online).Length);
+                });
                 main.Close();
             }
         });

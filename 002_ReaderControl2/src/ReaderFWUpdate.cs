@@ -38,10 +38,11 @@ namespace ReaderControl2
 
             try
             {
-                StreamReader sr = new StreamReader(ReaderControl2._cwd + "\\FirmwareVersions.xml");
-                XmlSerializer xreader = new XmlSerializer(fu.GetType());
-                fu = (FWVersionsuebersicht)xreader.Deserialize(sr);
-                sr.Close();
+                using (StreamReader sr = new StreamReader(ReaderControl2._cwd + "\\FirmwareVersions.xml"))
+                {
+                    XmlSerializer xreader = new XmlSerializer(fu.GetType());
+                    fu = (FWVersionsuebersicht)xreader.Deserialize(sr);
+                }
                 FilterFWVersions();
             }
             catch
@@ -147,10 +148,12 @@ namespace ReaderControl2
 
             try
             {
-                WebClient webClient = new WebClient();
-                webClient.DownloadFile(
-                      Properties.Settings.Default.UpdateBaseAddress + "FirmwareVersions.xml",
-                      ReaderControl2._cwd + "\\FirmwareVersions.xml");
+                using (WebClient webClient = new WebClient())
+                {
+                    webClient.DownloadFile(
+                          Properties.Settings.Default.UpdateBaseAddress + "FirmwareVersions.xml",
+                          ReaderControl2._cwd + "\\FirmwareVersions.xml");
+                }
             }
             catch (Exception err)
             {
@@ -161,14 +164,16 @@ namespace ReaderControl2
             fu = new FWVersionsuebersicht();
             try
             {
-                StreamReader sr = new StreamReader(ReaderControl2._cwd + "\\FirmwareVersions.xml");
-                XmlSerializer xreader = new XmlSerializer(fu.GetType());
-                fu = (FWVersionsuebersicht)xreader.Deserialize(sr);
-                sr.Close();                
+                using (StreamReader sr = new StreamReader(ReaderControl2._cwd + "\\FirmwareVersions.xml"))
+                {
+                    XmlSerializer xreader = new XmlSerializer(fu.GetType());
+                    fu = (FWVersionsuebersicht)xreader.Deserialize(sr);
+                }
                 FilterFWVersions();
             }
-            catch
+            catch (Exception err)
             {
+                MessageBox.Show("Couldn't read version overview file.\nError encountered: " + err.Message);
             }
         }
 

@@ -74,10 +74,11 @@ namespace ReaderControl2
         {
             try
             {
-                StreamReader sr = new StreamReader(ReaderControl2._cwd + "\\SoftwareVersions.xml");
-                XmlSerializer xreader = new XmlSerializer(vu.GetType());
-                vu = (Versionsuebersicht)xreader.Deserialize(sr);
-                sr.Close();
+                using (StreamReader sr = new StreamReader(ReaderControl2._cwd + "\\SoftwareVersions.xml"))
+                {
+                    XmlSerializer xreader = new XmlSerializer(vu.GetType());
+                    vu = (Versionsuebersicht)xreader.Deserialize(sr);
+                }
                 comboBoxAvailableUpdates.Items.Clear();
                 foreach (SWVersion v in vu.SWVersionListWeb)
                 {
@@ -122,10 +123,12 @@ namespace ReaderControl2
         {
             try
             {
-                WebClient webClient = new WebClient();
-                webClient.DownloadFile(
-                      Properties.Settings.Default.UpdateBaseAddress + "SoftwareVersions.xml",
-                      ReaderControl2._cwd + "\\SoftwareVersions.xml");
+                using (WebClient webClient = new WebClient())
+                {
+                    webClient.DownloadFile(
+                          Properties.Settings.Default.UpdateBaseAddress + "SoftwareVersions.xml",
+                          ReaderControl2._cwd + "\\SoftwareVersions.xml");
+                }
             }
             catch (Exception ex)
             {

@@ -103,13 +103,13 @@ namespace ReaderControl2
 			TagID.Text += _WRFormtag.TagID;
 			Antenna.Text += _WRFormtag.Antenna;
 			TagType.Text += _WRFormtag.RFIDTagType;
+			// Throws if the Antenna string is not an integer or the reader fails. The form then
+			// fails while it is being constructed, before it subscribes to the reader.
+			ReaderControl2._Reader.AntennaSelected(int.Parse(_WRFormtag.Antenna));
 			// These subscriptions are removed in WRForm_FormClosing. Otherwise the reader would
 			// keep calling handlers on a closed form.
 			ReaderControl2._Reader.ReadBlockEvent += _Reader_ReadBlockEvent;
 			ReaderControl2._Reader.ReadBlockCompletedEvent += _Reader_ReadBlockCompletedEvent;
-			// Throws if the Antenna string is not an integer. The form then fails while it is
-			// being constructed.
-			ReaderControl2._Reader.AntennaSelected(int.Parse(_WRFormtag.Antenna));
 		}
 
 		/// <summary>

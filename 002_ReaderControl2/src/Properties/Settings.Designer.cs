@@ -20,7 +20,7 @@ namespace ReaderControl2.Properties
 		/// Where the update dialogs download the version overviews from.
 		/// </summary>
 		[ApplicationScopedSetting]
-		[DefaultSettingValue("http://updates.example/fileadmin/versions/")]
+		[DefaultSettingValue("https://updates.example/fileadmin/versions/")]
 		public string UpdateBaseAddress
 		{
 			get
