@@ -129,12 +129,12 @@ namespace ReaderControl2
 			string text = ReaderControl2._Reader.FetchNextBlock();
 			TextBox textBox = textBox_ReadHex;
 			textBox.Text += text;
-			byte[] array = new byte[textBox_ReadHex.Text.Length / 2];
+			byte[] bytes = new byte[textBox_ReadHex.Text.Length / 2];
 			for (int i = 0; i < textBox_ReadHex.Text.Length / 2; i++)
 			{
-				array[i] = byte.Parse(textBox_ReadHex.Text.Substring(i * 2, 2), System.Globalization.NumberStyles.HexNumber);
+				bytes[i] = byte.Parse(textBox_ReadHex.Text.Substring(i * 2, 2), System.Globalization.NumberStyles.HexNumber);
 			}
-			textBox_ReadASCII.Text = Encoding.UTF8.GetString(array);
+			textBox_ReadASCII.Text = Encoding.UTF8.GetString(bytes);
 		}
 
 		private void WRForm_Load(object sender, EventArgs e)
@@ -259,14 +259,14 @@ namespace ReaderControl2
 			RfidTag rfidTag = new RfidTag((TagType)Enum.Parse(typeof(TagType), _WRFormtag.RFIDTagType));
 			rfidTag.TagId = _WRFormtag.TagID;
 			// An odd trailing hex digit is dropped. For example, "ABC" sends one byte, 0xAB.
-			byte[] array = new byte[textBox_WriteHex.Text.Length / 2];
-			for (int i = 0; i < array.Length; i++)
+			byte[] bytes = new byte[textBox_WriteHex.Text.Length / 2];
+			for (int i = 0; i < bytes.Length; i++)
 			{
-				array[i] = byte.Parse(textBox_WriteHex.Text.Substring(i * 2, 2), System.Globalization.NumberStyles.HexNumber);
+				bytes[i] = byte.Parse(textBox_WriteHex.Text.Substring(i * 2, 2), System.Globalization.NumberStyles.HexNumber);
 			}
 			try
 			{
-				ReaderControl2._Reader.WriteDataOnTag(rfidTag, _StartBlockWrite, array);
+				ReaderControl2._Reader.WriteDataOnTag(rfidTag, _StartBlockWrite, bytes);
 				SuccessWrite.Text = "Success";
 				SuccessWrite.BackColor = Color.Green;
 				SuccessWrite.Visible = true;
@@ -359,15 +359,15 @@ namespace ReaderControl2
 					// so the recursion stops.
 					textBox_WriteHex.Text = hex;
 				}
-				byte[] array = new byte[textBox_WriteHex.Text.Length / 2];
+				byte[] bytes = new byte[textBox_WriteHex.Text.Length / 2];
 				for (int j = 0; j < textBox_WriteHex.Text.Length / 2; j++)
 				{
-					array[j] = byte.Parse(textBox_WriteHex.Text.Substring(j * 2, 2), System.Globalization.NumberStyles.HexNumber);
+					bytes[j] = byte.Parse(textBox_WriteHex.Text.Substring(j * 2, 2), System.Globalization.NumberStyles.HexNumber);
 				}
 				// Detached so that updating the text view does not re-encode into hex and
 				// overwrite what the user typed.
 				textBox_WriteASCII.TextChanged -= textBox_WriteASCII_TextChanged;
-				textBox_WriteASCII.Text = Encoding.UTF8.GetString(array);
+				textBox_WriteASCII.Text = Encoding.UTF8.GetString(bytes);
 				textBox_WriteASCII.TextChanged += textBox_WriteASCII_TextChanged;
 				if (textBox_WriteHex.Text != "" && _StartBlockWrite >= 0)
 				{

@@ -1208,39 +1208,39 @@ namespace ZensaLix
             try
             {
                 int i;
-                StringBuilder stmp;
+                StringBuilder hexData;
                 // The buffer is the UTF-8 byte count rounded up to a whole number of blocks, and
                 // the padding stays zero. For example, 5 bytes with 4-byte blocks allocate 8. A
                 // tag type with block size 0 makes this division throw.
-                byte[] btmp = new byte[((((Encoding.UTF8.GetByteCount(data) % _computeBlockSize(tag)) == 0) ? 0 : 1) + (Encoding.UTF8.GetByteCount(data) / _computeBlockSize(tag))) * _computeBlockSize(tag)];
+                byte[] blockBytes = new byte[((((Encoding.UTF8.GetByteCount(data) % _computeBlockSize(tag)) == 0) ? 0 : 1) + (Encoding.UTF8.GetByteCount(data) / _computeBlockSize(tag))) * _computeBlockSize(tag)];
                 // create the data to be sent
                 if (data.Length > 0)
                 {
                     // Encoding uses data.Length characters but sizes the buffer by bytes, so
                     // multibyte characters still fit.
-                    int tst = Encoding.UTF8.GetBytes(data, 0, data.Length, btmp, 0);
-                    stmp = new StringBuilder(btmp[0].ToString("X2"));
-                    for (i = 1; i < btmp.Length; i++)
+                    int tst = Encoding.UTF8.GetBytes(data, 0, data.Length, blockBytes, 0);
+                    hexData = new StringBuilder(blockBytes[0].ToString("X2"));
+                    for (i = 1; i < blockBytes.Length; i++)
                     {
-                        stmp.Append(btmp[i].ToString("X2"));
+                        hexData.Append(blockBytes[i].ToString("X2"));
                     }
                 }
                 else
                 {
-                    stmp = new StringBuilder("");
+                    hexData = new StringBuilder("");
                 }
                 // write the data on the tag
                 i = startBlock + _computeStartBlock(tag);
-                int ilim = btmp.Length / _computeBlockSize(tag);
+                int numberBlocks = blockBytes.Length / _computeBlockSize(tag);
                 // One write command is sent per block, each with count "01" and that block's
                 // 2*blocksize hex characters. A failure partway through leaves the earlier blocks
                 // written.
-                for (int ctr = 0; ctr < ilim; ctr++)
+                for (int ctr = 0; ctr < numberBlocks; ctr++)
                 {
                     // The write command uses length "6", the RF nibble "8" or "0", command "44",
                     // the tag type, the tag ID, the block in two hex digits, "01", and then the
                     // block data.
-                    local_devicehandle.send("\r6" + (_RF_Flag ? "8" : "0") + "44" + _computeTagType(tag.Type) + tag.TagId + (i + ctr).ToString("X2") + "01" + stmp.ToString().Substring(ctr * _computeBlockSize(tag) * 2, _computeBlockSize(tag) * 2) + _computeCRC("6" + (_RF_Flag ? "8" : "0") + "44" + _computeTagType(tag.Type) + tag.TagId + (i + ctr).ToString("X2") + "01" + stmp.ToString().Substring(ctr * _computeBlockSize(tag) * 2, _computeBlockSize(tag) * 2)) + "\r");
+                    local_devicehandle.send("\r6" + (_RF_Flag ? "8" : "0") + "44" + _computeTagType(tag.Type) + tag.TagId + (i + ctr).ToString("X2") + "01" + hexData.ToString().Substring(ctr * _computeBlockSize(tag) * 2, _computeBlockSize(tag) * 2) + _computeCRC("6" + (_RF_Flag ? "8" : "0") + "44" + _computeTagType(tag.Type) + tag.TagId + (i + ctr).ToString("X2") + "01" + hexData.ToString().Substring(ctr * _computeBlockSize(tag) * 2, _computeBlockSize(tag) * 2)) + "\r");
                     string reading = "";
                     bool complete = false;
                     while (!complete)
@@ -1302,33 +1302,33 @@ namespace ZensaLix
             try
             {
                 int i;
-                StringBuilder stmp;
+                StringBuilder hexData;
                 // This uses the same rounding up to whole blocks as the string overload. An empty
                 // buffer gives zero blocks and sends nothing, though the completed event still
                 // fires.
-                byte[] btmp = new byte[((((writeBuffer.Length % _computeBlockSize(tag)) == 0) ? 0 : 1) + (writeBuffer.Length / _computeBlockSize(tag))) * _computeBlockSize(tag)];
+                byte[] blockBytes = new byte[((((writeBuffer.Length % _computeBlockSize(tag)) == 0) ? 0 : 1) + (writeBuffer.Length / _computeBlockSize(tag))) * _computeBlockSize(tag)];
                 // create the data to be sent
                 if (writeBuffer.Length > 0)
                 {
                     // The caller's bytes are copied into a zero-padded buffer, so the caller's
                     // array is never extended or changed.
-                    writeBuffer.CopyTo(btmp, 0);
-                    stmp = new StringBuilder(btmp[0].ToString("X2"));
-                    for (i = 1; i < btmp.Length; i++)
+                    writeBuffer.CopyTo(blockBytes, 0);
+                    hexData = new StringBuilder(blockBytes[0].ToString("X2"));
+                    for (i = 1; i < blockBytes.Length; i++)
                     {
-                        stmp.Append(btmp[i].ToString("X2"));
+                        hexData.Append(blockBytes[i].ToString("X2"));
                     }
                 }
                 else
                 {
-                    stmp = new StringBuilder("");
+                    hexData = new StringBuilder("");
                 }
                 // write the data onto the tag
                 i = startBlock + _computeStartBlock(tag);
-                int ilim = btmp.Length / _computeBlockSize(tag);
-                for (int ctr = 0; ctr < ilim; ctr++)
+                int numberBlocks = blockBytes.Length / _computeBlockSize(tag);
+                for (int ctr = 0; ctr < numberBlocks; ctr++)
                 {
-                    local_devicehandle.send("\r6" + (_RF_Flag ? "8" : "0") + "44" + _computeTagType(tag.Type) + tag.TagId + (i + ctr).ToString("X2") + "01" + stmp.ToString().Substring(ctr * _computeBlockSize(tag) * 2, _computeBlockSize(tag) * 2) + _computeCRC("6" + (_RF_Flag ? "8" : "0") + "44" + _computeTagType(tag.Type) + tag.TagId + (i + ctr).ToString("X2") + "01" + stmp.ToString().Substring(ctr * _computeBlockSize(tag) * 2, _computeBlockSize(tag) * 2)) + "\r");
+                    local_devicehandle.send("\r6" + (_RF_Flag ? "8" : "0") + "44" + _computeTagType(tag.Type) + tag.TagId + (i + ctr).ToString("X2") + "01" + hexData.ToString().Substring(ctr * _computeBlockSize(tag) * 2, _computeBlockSize(tag) * 2) + _computeCRC("6" + (_RF_Flag ? "8" : "0") + "44" + _computeTagType(tag.Type) + tag.TagId + (i + ctr).ToString("X2") + "01" + hexData.ToString().Substring(ctr * _computeBlockSize(tag) * 2, _computeBlockSize(tag) * 2)) + "\r");
                     string reading = "";
                     bool complete = false;
                     while (!complete)

@@ -54,14 +54,14 @@ namespace ZensaLix
             // initialization
             try
             {
-                bool tmpmutex = false;
+                bool createdNew = false;
                 // The mutex is named after the IP address string, so two reader objects in any
                 // process cannot share one address. The same address written two different ways
                 // gives two different names.
-                this.local_mutex = new Mutex(false, ipAddress, out tmpmutex);
+                this.local_mutex = new Mutex(false, ipAddress, out createdNew);
                 // When the flag is false, a mutex with this name already existed, so some other
                 // code already has this reader open.
-                if (tmpmutex == false)
+                if (createdNew == false)
                 {
                     throw new InvalidOperationException("QR15(string, int): " + ipAddress + " is already being used by other software");
                 }
@@ -86,45 +86,45 @@ namespace ZensaLix
                 this.local_lastTagType = TagType.ISO15693ASK100;
 
                 // Holds each raw reply in turn: first the revision line, then the checksum reply.
-                string dummy = string.Empty;
+                string reply = string.Empty;
 
                 // Check type
                 this.local_devicehandle.send("REV\r");
                 // REV and CON use the raw send/read pair with an explicit "\r", because checksums
                 // and end-of-frame are not on yet. The framed sendRequest/readAnswer pair is only
                 // used after EOF.
-                dummy = this.local_devicehandle.read();
+                reply = this.local_devicehandle.read();
 
                 // The model name is padded with spaces to 15 characters, so a longer model name
                 // that begins with "QR15" does not match.
-                if (!(dummy.StartsWith("QR15           ")))
+                if (!(reply.StartsWith("QR15           ")))
                 {
                     // The reply's first 15 characters hold the model name, which is shown in the
                     // message.
-                    throw new InvalidOperationException("Wrong reader type detected: " + dummy.Substring(0, 15));
+                    throw new InvalidOperationException("Wrong reader type detected: " + reply.Substring(0, 15));
                 }
 
                 // get versions
-                this.local_firmwareVersion = dummy.Substring(dummy.Length - 4, 2) + "." + dummy.Substring(dummy.Length - 2, 2);
+                this.local_firmwareVersion = reply.Substring(reply.Length - 4, 2) + "." + reply.Substring(reply.Length - 2, 2);
                 // For this model, versions are counted from the end of the reply. The last four
                 // characters are firmware and the four before them are hardware. For example,
                 // "...01020204" gives hardware "01.02" and firmware "02.04".
-                this.local_hardwareVersion = dummy.Substring(dummy.Length - 8, 2) + "." + dummy.Substring(dummy.Length - 6, 2);
+                this.local_hardwareVersion = reply.Substring(reply.Length - 8, 2) + "." + reply.Substring(reply.Length - 6, 2);
 
                 // Example: "0204" gives 2 + 4/100 = 2.04, which passes. "0203" gives 2.03, which
                 // is below the minimum and throws.
-                if (double.Parse(dummy.Substring(dummy.Length - 4, 2)) + (double.Parse(dummy.Substring(dummy.Length - 2, 2)) / 100.0) < this.local_minFirmwareVersion)
+                if (double.Parse(reply.Substring(reply.Length - 4, 2)) + (double.Parse(reply.Substring(reply.Length - 2, 2)) / 100.0) < this.local_minFirmwareVersion)
                 {
                     throw new InvalidOperationException("Firmware on device is old - please update to minimum version " + this.local_minFirmwareVersion.ToString("00.00", CultureInfo.InvariantCulture));
                 }
 
                 // authorize CRC checks
                 this.local_devicehandle.send("CON\r");
-                dummy = this.local_devicehandle.read();
+                reply = this.local_devicehandle.read();
 
                 // The reply must contain this exact text. Any other reply, including an empty one,
                 // aborts creation.
-                if (!(dummy.Contains("OK! 9356")))
+                if (!(reply.Contains("OK! 9356")))
                 {
                     throw new InvalidOperationException("Couldn't turn on CRC checking between reader and computer!");
                 }
@@ -256,11 +256,11 @@ namespace ZensaLix
             // if we get an error, release mutex if it is taken.
             try
             {
-                bool tmpmutex = false;
+                bool createdNew = false;
                 // The mutex is named after the port name, so two objects cannot open the same
                 // port.
-                this.local_mutex = new Mutex(false, portName, out tmpmutex);
-                if (tmpmutex == false)
+                this.local_mutex = new Mutex(false, portName, out createdNew);
+                if (createdNew == false)
                 {
                     throw new InvalidOperationException("QR15(string): " + portName + " is already being used by other software");
                 }
@@ -276,34 +276,34 @@ namespace ZensaLix
                 this.local_devicehandle.setnewline("\r");
                 this.local_lastTagType = TagType.ISO15693ASK100;
 
-                string dummy = string.Empty;
+                string reply = string.Empty;
 
                 // Check type
                 this.local_devicehandle.send("REV\r");
-                dummy = this.local_devicehandle.read();
+                reply = this.local_devicehandle.read();
 
                 // Same model check as the network constructor. The following steps must run in the
                 // same order: REV, CON, EOF, RSN, RHR.
-                if (!(dummy.StartsWith("QR15           ")))
+                if (!(reply.StartsWith("QR15           ")))
                 {
-                    throw new InvalidOperationException("Wrong reader type detected: " + dummy.Substring(0, 15));
+                    throw new InvalidOperationException("Wrong reader type detected: " + reply.Substring(0, 15));
                 }
 
                 // get versions
-                this.local_firmwareVersion = dummy.Substring(dummy.Length - 4, 2) + "." + dummy.Substring(dummy.Length - 2, 2);
+                this.local_firmwareVersion = reply.Substring(reply.Length - 4, 2) + "." + reply.Substring(reply.Length - 2, 2);
                 // Counted from the end of the revision reply, as in the network constructor.
-                this.local_hardwareVersion = dummy.Substring(dummy.Length - 8, 2) + "." + dummy.Substring(dummy.Length - 6, 2);
+                this.local_hardwareVersion = reply.Substring(reply.Length - 8, 2) + "." + reply.Substring(reply.Length - 6, 2);
 
-                if (double.Parse(dummy.Substring(dummy.Length - 4, 2)) + (double.Parse(dummy.Substring(dummy.Length - 2, 2)) / 100.0) < this.local_minFirmwareVersion)
+                if (double.Parse(reply.Substring(reply.Length - 4, 2)) + (double.Parse(reply.Substring(reply.Length - 2, 2)) / 100.0) < this.local_minFirmwareVersion)
                 {
                     throw new InvalidOperationException("Firmware on device is old - please update to minimum version " + this.local_minFirmwareVersion.ToString("00.00", CultureInfo.InvariantCulture));
                 }
 
                 // authorize CRC checks
                 this.local_devicehandle.send("CON\r");
-                dummy = this.local_devicehandle.read();
+                reply = this.local_devicehandle.read();
 
-                if (!(dummy.Contains("OK! 9356")))
+                if (!(reply.Contains("OK! 9356")))
                 {
                     throw new InvalidOperationException("Couldn't turn on CRC checking between reader and computer!");
                 }
@@ -435,11 +435,11 @@ namespace ZensaLix
             // if we get an error, release mutex if it is taken.
             try
             {
-                bool tmpmutex = false;
+                bool createdNew = false;
                 // For USB the mutex is named after the device's serial number, so the same device
                 // cannot be opened twice, whatever port it appears on.
-                this.local_mutex = new Mutex(false, device.SerialNumber, out tmpmutex);
-                if (tmpmutex == false)
+                this.local_mutex = new Mutex(false, device.SerialNumber, out createdNew);
+                if (createdNew == false)
                 {
                     throw new InvalidOperationException("QR15(USBDevice): " + device.SerialNumber + " is already being used by other software");
                 }
@@ -456,32 +456,32 @@ namespace ZensaLix
                 this.local_devicehandle.setnewline("\r");
                 this.local_lastTagType = TagType.ISO15693ASK100;
 
-                string dummy = string.Empty;
+                string reply = string.Empty;
 
                 // Check type
                 this.local_devicehandle.send("REV\r");
-                dummy = this.local_devicehandle.read();
+                reply = this.local_devicehandle.read();
 
                 // Same model check and step order as the other constructors.
-                if (!(dummy.StartsWith("QR15           ")))
+                if (!(reply.StartsWith("QR15           ")))
                 {
-                    throw new InvalidOperationException("Wrong reader type detected: " + dummy.Substring(0, 15));
+                    throw new InvalidOperationException("Wrong reader type detected: " + reply.Substring(0, 15));
                 }
 
                 // get versions
-                this.local_firmwareVersion = dummy.Substring(dummy.Length - 4, 2) + "." + dummy.Substring(dummy.Length - 2, 2);
-                this.local_hardwareVersion = dummy.Substring(dummy.Length - 8, 2) + "." + dummy.Substring(dummy.Length - 6, 2);
+                this.local_firmwareVersion = reply.Substring(reply.Length - 4, 2) + "." + reply.Substring(reply.Length - 2, 2);
+                this.local_hardwareVersion = reply.Substring(reply.Length - 8, 2) + "." + reply.Substring(reply.Length - 6, 2);
 
-                if (double.Parse(dummy.Substring(dummy.Length - 4, 2)) + (double.Parse(dummy.Substring(dummy.Length - 2, 2)) / 100.0) < this.local_minFirmwareVersion)
+                if (double.Parse(reply.Substring(reply.Length - 4, 2)) + (double.Parse(reply.Substring(reply.Length - 2, 2)) / 100.0) < this.local_minFirmwareVersion)
                 {
                     throw new InvalidOperationException("Firmware on device is old - please update to minimum version " + this.local_minFirmwareVersion.ToString("00.00", CultureInfo.InvariantCulture));
                 }
 
                 // authorize CRC checks
                 this.local_devicehandle.send("CON\r");
-                dummy = this.local_devicehandle.read();
+                reply = this.local_devicehandle.read();
 
-                if (!(dummy.Contains("OK! 9356")))
+                if (!(reply.Contains("OK! 9356")))
                 {
                     throw new InvalidOperationException("Couldn't turn on CRC checking between reader and computer!");
                 }

@@ -59,11 +59,11 @@ namespace ZensaLix
             // initialization
             try
             {
-                bool tmpmutex = false;
+                bool createdNew = false;
                 // The mutex is named after the IP address string, as for QR15. A second object for
                 // the same address fails below.
-                this.local_mutex = new Mutex(false, ipAddress, out tmpmutex);
-                if (tmpmutex == false)
+                this.local_mutex = new Mutex(false, ipAddress, out createdNew);
+                if (createdNew == false)
                 {
                     throw new InvalidOperationException("QuasarLR(string, int): " + ipAddress + " is already being used by other software");
                 }
@@ -81,39 +81,39 @@ namespace ZensaLix
                 this.local_devicehandle.setnewline("\r");
                 this.local_lastTagType = TagType.ISO15693ASK100;
 
-                string dummy = string.Empty;
+                string reply = string.Empty;
 
                 // Check type
                 this.local_devicehandle.send("REV\r");
                 // Raw request/reply, because checksums and end-of-frame are not on yet.
-                dummy = this.local_devicehandle.read();
+                reply = this.local_devicehandle.read();
 
                 // The model name must be padded with spaces to 15 characters.
-                if (!(dummy.StartsWith("QuasarLR       ")))
+                if (!(reply.StartsWith("QuasarLR       ")))
                 {
-                    throw new InvalidOperationException("Wrong reader type detected: " + dummy.Substring(0, 15));
+                    throw new InvalidOperationException("Wrong reader type detected: " + reply.Substring(0, 15));
                 }
 
                 // get versions
-                this.local_firmwareVersion = dummy.Substring(20, 2) + "." + dummy.Substring(22, 2);
+                this.local_firmwareVersion = reply.Substring(20, 2) + "." + reply.Substring(22, 2);
                 // Unlike QR15, versions sit at fixed offsets. Characters 16 to 19 are hardware and
                 // 20 to 23 are firmware. For example, a reply with "01000102" starting at index 16
                 // gives hardware "01.00" and firmware "01.02".
-                this.local_hardwareVersion = dummy.Substring(16, 2) + "." + dummy.Substring(18, 2);
+                this.local_hardwareVersion = reply.Substring(16, 2) + "." + reply.Substring(18, 2);
 
                 // Example: "0100" gives 1 + 0/100 = 1.00, which meets the minimum exactly and
                 // passes.
-                if (double.Parse(dummy.Substring(20, 2)) + (double.Parse(dummy.Substring(22, 2)) / 100.0) < this.local_minFirmwareVersion)
+                if (double.Parse(reply.Substring(20, 2)) + (double.Parse(reply.Substring(22, 2)) / 100.0) < this.local_minFirmwareVersion)
                 {
                     throw new InvalidOperationException("Firmware on device is old - please update to minimum version " + this.local_minFirmwareVersion.ToString("00.00", CultureInfo.InvariantCulture));
                 }
 
                 // authorize CRC checks
                 this.local_devicehandle.send("CON\r");
-                dummy = this.local_devicehandle.read();
+                reply = this.local_devicehandle.read();
 
                 // The reply must contain this exact text, or creation is aborted.
-                if (!(dummy.Contains("OK! 9356")))
+                if (!(reply.Contains("OK! 9356")))
                 {
                     throw new InvalidOperationException("Couldn't turn on CRC checking between reader and computer!");
                 }
@@ -251,10 +251,10 @@ namespace ZensaLix
             // if we get an error, release mutex if it is taken.
             try
             {
-                bool tmpmutex = false;
+                bool createdNew = false;
                 // The mutex is named after the port name.
-                this.local_mutex = new Mutex(false, portName, out tmpmutex);
-                if (tmpmutex == false)
+                this.local_mutex = new Mutex(false, portName, out createdNew);
+                if (createdNew == false)
                 {
                     throw new InvalidOperationException("QuasarLR(string): " + portName + " is already being used by other software");
                 }
@@ -270,33 +270,33 @@ namespace ZensaLix
                 this.local_devicehandle.setnewline("\r");
                 this.local_lastTagType = TagType.ISO15693ASK100;
 
-                string dummy = string.Empty;
+                string reply = string.Empty;
 
                 // Check type
                 this.local_devicehandle.send("REV\r");
-                dummy = this.local_devicehandle.read();
+                reply = this.local_devicehandle.read();
 
                 // The steps from here match the network constructor and must keep the same order.
-                if (!(dummy.StartsWith("QuasarLR       ")))
+                if (!(reply.StartsWith("QuasarLR       ")))
                 {
-                    throw new InvalidOperationException("Wrong reader type detected: " + dummy.Substring(0, 15));
+                    throw new InvalidOperationException("Wrong reader type detected: " + reply.Substring(0, 15));
                 }
 
                 // get versions
-                this.local_firmwareVersion = dummy.Substring(20, 2) + "." + dummy.Substring(22, 2);
+                this.local_firmwareVersion = reply.Substring(20, 2) + "." + reply.Substring(22, 2);
                 // Fixed offsets, as in the network constructor.
-                this.local_hardwareVersion = dummy.Substring(16, 2) + "." + dummy.Substring(18, 2);
+                this.local_hardwareVersion = reply.Substring(16, 2) + "." + reply.Substring(18, 2);
 
-                if (double.Parse(dummy.Substring(20, 2)) + (double.Parse(dummy.Substring(22, 2)) / 100.0) < this.local_minFirmwareVersion)
+                if (double.Parse(reply.Substring(20, 2)) + (double.Parse(reply.Substring(22, 2)) / 100.0) < this.local_minFirmwareVersion)
                 {
                     throw new InvalidOperationException("Firmware on device is old - please update to minimum version " + this.local_minFirmwareVersion.ToString("00.00", CultureInfo.InvariantCulture));
                 }
 
                 // authorize CRC checks
                 this.local_devicehandle.send("CON\r");
-                dummy = this.local_devicehandle.read();
+                reply = this.local_devicehandle.read();
 
-                if (!(dummy.Contains("OK! 9356")))
+                if (!(reply.Contains("OK! 9356")))
                 {
                     throw new InvalidOperationException("Couldn't turn on CRC checking between reader and computer!");
                 }
@@ -430,10 +430,10 @@ namespace ZensaLix
             // if we get an error, release mutex if it is taken.
             try
             {
-                bool tmpmutex = false;
+                bool createdNew = false;
                 // The mutex is named after the device's serial number.
-                this.local_mutex = new Mutex(false, device.SerialNumber, out tmpmutex);
-                if (tmpmutex == false)
+                this.local_mutex = new Mutex(false, device.SerialNumber, out createdNew);
+                if (createdNew == false)
                 {
                     throw new InvalidOperationException("QuasarLR(USBDevice): " + device.SerialNumber + " is already being used by other software");
                 }
@@ -449,32 +449,32 @@ namespace ZensaLix
                 this.local_devicehandle.setnewline("\r");
                 this.local_lastTagType = TagType.ISO15693ASK100;
 
-                string dummy = string.Empty;
+                string reply = string.Empty;
 
                 // Check type
                 this.local_devicehandle.send("REV\r");
-                dummy = this.local_devicehandle.read();
+                reply = this.local_devicehandle.read();
 
                 // Same model check and step order as the other QuasarLR constructors.
-                if (!(dummy.StartsWith("QuasarLR       ")))
+                if (!(reply.StartsWith("QuasarLR       ")))
                 {
-                    throw new InvalidOperationException("Wrong reader type detected: " + dummy.Substring(0, 15));
+                    throw new InvalidOperationException("Wrong reader type detected: " + reply.Substring(0, 15));
                 }
 
                 // get versions
-                this.local_firmwareVersion = dummy.Substring(20, 2) + "." + dummy.Substring(22, 2);
-                this.local_hardwareVersion = dummy.Substring(16, 2) + "." + dummy.Substring(18, 2);
+                this.local_firmwareVersion = reply.Substring(20, 2) + "." + reply.Substring(22, 2);
+                this.local_hardwareVersion = reply.Substring(16, 2) + "." + reply.Substring(18, 2);
 
-                if (double.Parse(dummy.Substring(20, 2)) + (double.Parse(dummy.Substring(22, 2)) / 100.0) < this.local_minFirmwareVersion)
+                if (double.Parse(reply.Substring(20, 2)) + (double.Parse(reply.Substring(22, 2)) / 100.0) < this.local_minFirmwareVersion)
                 {
                     throw new InvalidOperationException("Firmware on device is old - please update to minimum version " + this.local_minFirmwareVersion.ToString("00.00", CultureInfo.InvariantCulture));
                 }
 
                 // authorize CRC checks
                 this.local_devicehandle.send("CON\r");
-                dummy = this.local_devicehandle.read();
+                reply = this.local_devicehandle.read();
 
-                if (!(dummy.Contains("OK! 9356")))
+                if (!(reply.Contains("OK! 9356")))
                 {
                     throw new InvalidOperationException("Couldn't turn on CRC checking between reader and computer!");
                 }

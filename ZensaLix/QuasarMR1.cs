@@ -45,7 +45,7 @@ namespace ZensaLix
                 local_devicehandle.send("\r" + "28420701F0" + _computeCRC("28420701F0") + "\r");
 
                 //Read firmware version, also works as first check if the reader object is ready
-                string tmp1 = "";
+                string reply = "";
                 // This loop retries on a read timeout until InitReadTimeouts have passed; the last
                 // timeout, like any other error, escapes to the outer catch.
                 bool received = false;
@@ -54,7 +54,7 @@ namespace ZensaLix
                 {
                     try
                     {
-                        tmp1 = local_devicehandle.read();
+                        reply = local_devicehandle.read();
                         received = true;
                     }
                     catch (System.TimeoutException) when (++timeouts < InitReadTimeouts)
@@ -70,7 +70,7 @@ namespace ZensaLix
                 {
                     try
                     {
-                        tmp1 = local_devicehandle.read();
+                        reply = local_devicehandle.read();
                         received = true;
                     }
                     catch (System.TimeoutException)
@@ -80,7 +80,7 @@ namespace ZensaLix
                 }
                 // Only the reply to the second initialize command is checked; the first reply is
                 // read and then overwritten.
-                if (!tmp1.StartsWith("42"))
+                if (!reply.StartsWith("42"))
                 {
                     local_devicehandle.CloseConnection();
                     throw new InvalidOperationException("Could not initialize Reader!");
@@ -103,7 +103,7 @@ namespace ZensaLix
                 {
                     try
                     {
-                        tmp1 = local_devicehandle.read();
+                        reply = local_devicehandle.read();
                         received = true;
                     }
                     catch (System.TimeoutException)
@@ -119,7 +119,7 @@ namespace ZensaLix
 
                 // A reply without the serial number prefix leaves the serial number empty instead
                 // of failing construction.
-                if (!tmp1.StartsWith("21"))
+                if (!reply.StartsWith("21"))
                 {
                     this._Serialnumber = "";
                 }
@@ -127,7 +127,7 @@ namespace ZensaLix
                 {
                     // This strips a two-character prefix and four trailing characters; for a
                     // 14-character reply the result is the 8 characters from index 2.
-                    this._Serialnumber = tmp1.Substring(2, tmp1.Length - 6);
+                    this._Serialnumber = reply.Substring(2, reply.Length - 6);
                 }
 
                 //Select antenna 1
@@ -170,14 +170,14 @@ namespace ZensaLix
                 local_devicehandle.send("\r" + "28420701F0" + _computeCRC("28420701F0") + "\r");
 
                 //Read firmware version, also works as first check if the reader object is ready
-                string tmp1 = "";
+                string reply = "";
                 bool received = false;
                 int timeouts = 0;
                 while (received == false)
                 {
                     try
                     {
-                        tmp1 = local_devicehandle.read();
+                        reply = local_devicehandle.read();
                         received = true;
                     }
                     catch (System.TimeoutException) when (++timeouts < InitReadTimeouts)
@@ -193,7 +193,7 @@ namespace ZensaLix
                 {
                     try
                     {
-                        tmp1 = local_devicehandle.read();
+                        reply = local_devicehandle.read();
                         received = true;
                     }
                     catch (System.TimeoutException)
@@ -203,7 +203,7 @@ namespace ZensaLix
                 }
                 // Only the reply to the second initialize command decides whether the reader is
                 // accepted.
-                if (!tmp1.StartsWith("42"))
+                if (!reply.StartsWith("42"))
                 {
                     local_devicehandle.CloseConnection();
                     throw new InvalidOperationException("Could not initialize Reader!");
@@ -224,7 +224,7 @@ namespace ZensaLix
                 {
                     try
                     {
-                        tmp1 = local_devicehandle.read();
+                        reply = local_devicehandle.read();
                         received = true;
                     }
                     catch (System.TimeoutException)
@@ -238,7 +238,7 @@ namespace ZensaLix
                     }
                 }
 
-                if (!tmp1.StartsWith("21"))
+                if (!reply.StartsWith("21"))
                 {
                     this._Serialnumber = "";
                 }
@@ -246,7 +246,7 @@ namespace ZensaLix
                 {
                     // The serial number drops the two-character prefix and the last four
                     // characters of the reply.
-                    this._Serialnumber = tmp1.Substring(2, tmp1.Length - 6);
+                    this._Serialnumber = reply.Substring(2, reply.Length - 6);
                 }
 
                 //Select antenna 1
@@ -283,7 +283,7 @@ namespace ZensaLix
             this.USBInterface = device;
             local_devicehandle.setnewline("\r\n");
 
-            string tmp1;
+            string reply;
             bool received;
 
             //Read firmware version, also works as first check if the reader object is ready
@@ -299,7 +299,7 @@ namespace ZensaLix
                 throw new InvalidOperationException("Could not create reader object", eExep);
             }
 
-            tmp1 = "";
+            reply = "";
             received = false;
             int timeouts = 0;
             // Timeouts are retried until InitReadTimeouts have passed; the last one, like any
@@ -308,7 +308,7 @@ namespace ZensaLix
             {
                 try
                 {
-                    tmp1 = local_devicehandle.read();
+                    reply = local_devicehandle.read();
                     received = true;
                 }
                 catch (System.TimeoutException) when (++timeouts < InitReadTimeouts)
@@ -339,7 +339,7 @@ namespace ZensaLix
             {
                 try
                 {
-                    tmp1 = local_devicehandle.read();
+                    reply = local_devicehandle.read();
                     received = true;
                 }
                 catch (System.TimeoutException)
@@ -353,7 +353,7 @@ namespace ZensaLix
                 }
             }
 
-            if (!tmp1.StartsWith("42"))
+            if (!reply.StartsWith("42"))
             {
                 local_devicehandle.CloseConnection();
                 throw new InvalidOperationException("Could not initialize Reader!");
@@ -375,7 +375,7 @@ namespace ZensaLix
             {
                 try
                 {
-                    tmp1 = local_devicehandle.read();
+                    reply = local_devicehandle.read();
                     received = true;
                 }
                 catch (System.TimeoutException)
@@ -389,7 +389,7 @@ namespace ZensaLix
                 }
             }
 
-            if (!tmp1.StartsWith("21"))
+            if (!reply.StartsWith("21"))
             {
                 this._Serialnumber = "";
             }
@@ -397,7 +397,7 @@ namespace ZensaLix
             {
                 // The serial number is the reply without its two-character prefix and its last
                 // four characters.
-                this._Serialnumber = tmp1.Substring(2, tmp1.Length - 6);
+                this._Serialnumber = reply.Substring(2, reply.Length - 6);
             }
 
             //Select antenna 1

@@ -38,14 +38,14 @@ namespace ZensaLix
                 local_devicehandle.send("\r" + "28420701F0" + _computeCRC("28420701F0") + "\r");
 
                 //Read firmware version, also works as first check if the reader object is ready
-                string tmp1 = "";
+                string reply = "";
                 bool received = false;
                 int timeouts = 0;
                 while (received == false)
                 {
                     try
                     {
-                        tmp1 = local_devicehandle.read();
+                        reply = local_devicehandle.read();
                         received = true;
                     }
                     catch (System.TimeoutException) when (++timeouts < InitReadTimeouts)
@@ -62,7 +62,7 @@ namespace ZensaLix
                 {
                     try
                     {
-                        tmp1 = local_devicehandle.read();
+                        reply = local_devicehandle.read();
                         received = true;
                     }
                     catch (System.TimeoutException)
@@ -72,7 +72,7 @@ namespace ZensaLix
                 }
                 // Only the reply to the second initialize command is checked, and it must start
                 // with "42".
-                if (!tmp1.StartsWith("42"))
+                if (!reply.StartsWith("42"))
                 {
                     local_devicehandle.CloseConnection();
                     throw new InvalidOperationException("Could not initialize Reader!");
@@ -93,7 +93,7 @@ namespace ZensaLix
                 {
                     try
                     {
-                        tmp1 = local_devicehandle.read();
+                        reply = local_devicehandle.read();
                         received = true;
                     }
                     catch (System.TimeoutException)
@@ -107,7 +107,7 @@ namespace ZensaLix
                     }
                 }
 
-                if (!tmp1.StartsWith("21"))
+                if (!reply.StartsWith("21"))
                 {
                     this._Serialnumber = "";
                 }
@@ -115,7 +115,7 @@ namespace ZensaLix
                 {
                     // The serial number drops the two-character prefix and the last four
                     // characters of the reply.
-                    this._Serialnumber = tmp1.Substring(2, tmp1.Length - 6);
+                    this._Serialnumber = reply.Substring(2, reply.Length - 6);
                 }
 
                 //Select antenna 1
@@ -153,14 +153,14 @@ namespace ZensaLix
                 local_devicehandle.send("\r" + "28420701F0" + _computeCRC("28420701F0") + "\r");
 
                 //Read firmware version, also works as first check if the reader object is ready
-                string tmp1 = "";
+                string reply = "";
                 bool received = false;
                 int timeouts = 0;
                 while (received == false)
                 {
                     try
                     {
-                        tmp1 = local_devicehandle.read();
+                        reply = local_devicehandle.read();
                         received = true;
                     }
                     catch (System.TimeoutException) when (++timeouts < InitReadTimeouts)
@@ -176,7 +176,7 @@ namespace ZensaLix
                 {
                     try
                     {
-                        tmp1 = local_devicehandle.read();
+                        reply = local_devicehandle.read();
                         received = true;
                     }
                     catch (System.TimeoutException)
@@ -184,7 +184,7 @@ namespace ZensaLix
 
                     }
                 }
-                if (!tmp1.StartsWith("42"))
+                if (!reply.StartsWith("42"))
                 {
                     local_devicehandle.CloseConnection();
                     throw new InvalidOperationException("Could not initialize Reader!");
@@ -205,7 +205,7 @@ namespace ZensaLix
                 {
                     try
                     {
-                        tmp1 = local_devicehandle.read();
+                        reply = local_devicehandle.read();
                         received = true;
                     }
                     catch (System.TimeoutException)
@@ -219,14 +219,14 @@ namespace ZensaLix
                     }
                 }
 
-                if (!tmp1.StartsWith("21"))
+                if (!reply.StartsWith("21"))
                 {
                     this._Serialnumber = "";
                 }
                 else
                 {
                     // For a 14-character reply, this yields the 8 characters starting at index 2.
-                    this._Serialnumber = tmp1.Substring(2, tmp1.Length - 6);
+                    this._Serialnumber = reply.Substring(2, reply.Length - 6);
                 }
 
                 //Select antenna 1
@@ -261,7 +261,7 @@ namespace ZensaLix
             this.USBInterface = device;
             local_devicehandle.setnewline("\r\n");
 
-            string tmp1;
+            string reply;
             bool received;
 
             //Read firmware version, also works as first check if the reader object is ready
@@ -275,14 +275,14 @@ namespace ZensaLix
                 throw new InvalidOperationException("Could not create reader object", exep);
             }
 
-            tmp1 = "";
+            reply = "";
             received = false;
             int timeouts = 0;
             while (received == false)
             {
                 try
                 {
-                    tmp1 = local_devicehandle.read();
+                    reply = local_devicehandle.read();
                     received = true;
                 }
                 catch (System.TimeoutException) when (++timeouts < InitReadTimeouts)
@@ -313,7 +313,7 @@ namespace ZensaLix
             {
                 try
                 {
-                    tmp1 = local_devicehandle.read();
+                    reply = local_devicehandle.read();
                     received = true;
                 }
                 catch (System.TimeoutException)
@@ -327,7 +327,7 @@ namespace ZensaLix
                 }
             }
 
-            if (!tmp1.StartsWith("42"))
+            if (!reply.StartsWith("42"))
             {
                 local_devicehandle.CloseConnection();
                 throw new InvalidOperationException("Could not initialize Reader!");
@@ -349,7 +349,7 @@ namespace ZensaLix
             {
                 try
                 {
-                    tmp1 = local_devicehandle.read();
+                    reply = local_devicehandle.read();
                     received = true;
                 }
                 catch (System.TimeoutException)
@@ -363,14 +363,14 @@ namespace ZensaLix
                 }
             }
 
-            if (!tmp1.StartsWith("21"))
+            if (!reply.StartsWith("21"))
             {
                 this._Serialnumber = "";
             }
             else
             {
                 // The serial number is the reply without its prefix and its last four characters.
-                this._Serialnumber = tmp1.Substring(2, tmp1.Length - 6);
+                this._Serialnumber = reply.Substring(2, reply.Length - 6);
             }
 
             //Select antenna 1
