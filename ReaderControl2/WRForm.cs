@@ -126,9 +126,7 @@ namespace ReaderControl2
 			// Each event brings one block's hex, which is appended, and the whole text is decoded
 			// again. If the accumulated text has an odd length, its final character is left out of
 			// the text view.
-			string text = ReaderControl2._Reader.FetchNextBlock();
-			TextBox textBox = textBox_ReadHex;
-			textBox.Text += text;
+			textBox_ReadHex.Text += ReaderControl2._Reader.FetchNextBlock();
 			byte[] bytes = new byte[textBox_ReadHex.Text.Length / 2];
 			for (int i = 0; i < textBox_ReadHex.Text.Length / 2; i++)
 			{
@@ -402,8 +400,7 @@ namespace ReaderControl2
 				textBox_WriteHex.Text = "";
 				for (int i = 0; i < bytes.Length; i++)
 				{
-					TextBox textBox = textBox_WriteHex;
-					textBox.Text += bytes[i].ToString("X2");
+					textBox_WriteHex.Text += bytes[i].ToString("X2");
 				}
 				textBox_WriteHex.TextChanged += WriteData_TextChanged;
 				if (_StartBlockWrite >= 0)

@@ -99,14 +99,13 @@ namespace ZensaLix
                 try
                 {
                     answer = local_devicehandle.readAnswer();       //Read feedback
-                    int dummy;
                     if (answer.answerstrings.Count != 1)
                     {
                         throw new InvalidOperationException("Couldn't read serial number of reader");
                     }
                     // Only the first character is checked for a digit. The whole answer line is
                     // kept as the serial number.
-                    if (!int.TryParse(answer.answerstrings[0].Substring(0, 1), out dummy))    //Not all documented readers supported that command, so make it optional
+                    if (!int.TryParse(answer.answerstrings[0].Substring(0, 1), out _))    //Not all documented readers supported that command, so make it optional
                     {
                         throw new InvalidOperationException("Serialnumber of reader wasn't a number");
                     }
@@ -128,12 +127,11 @@ namespace ZensaLix
                 try
                 {
                     answer = local_devicehandle.readAnswer();       //Read feedback
-                    int dummy;
                     if (answer.answerstrings.Count != 1)
                     {
                         throw new InvalidOperationException("Couldn't read serial number of reader");
                     }
-                    if (!int.TryParse(answer.answerstrings[0].Substring(0, 1), out dummy))    //Not all documented readers supported that command, so make it optional
+                    if (!int.TryParse(answer.answerstrings[0].Substring(0, 1), out _))    //Not all documented readers supported that command, so make it optional
                     {
                         throw new InvalidOperationException("hardwareVersion of reader wasn't a number");
                     }
@@ -246,12 +244,11 @@ namespace ZensaLix
                 try
                 {
                     answer = local_devicehandle.readAnswer();       //Read feedback
-                    int dummy;
                     if (answer.answerstrings.Count != 1)
                     {
                         throw new InvalidOperationException("Couldn't read serial number of reader");
                     }
-                    if (!int.TryParse(answer.answerstrings[0].Substring(0, 1), out dummy))    //Not all documented readers supported that command, so make it optional
+                    if (!int.TryParse(answer.answerstrings[0].Substring(0, 1), out _))    //Not all documented readers supported that command, so make it optional
                     {
                         throw new InvalidOperationException("Serialnumber of reader wasn't a number");
                     }
@@ -271,12 +268,11 @@ namespace ZensaLix
                 try
                 {
                     answer = local_devicehandle.readAnswer();       //Read feedback
-                    int dummy;
                     if (answer.answerstrings.Count != 1)
                     {
                         throw new InvalidOperationException("Couldn't read serial number of reader");
                     }
-                    if (!int.TryParse(answer.answerstrings[0].Substring(0, 1), out dummy))    //Not all documented readers supported that command, so make it optional
+                    if (!int.TryParse(answer.answerstrings[0].Substring(0, 1), out _))    //Not all documented readers supported that command, so make it optional
                     {
                         throw new InvalidOperationException("hardwareVersion of reader wasn't a number");
                     }

@@ -28,9 +28,8 @@ namespace ZensaLix
             {
                 throw new ArgumentOutOfRangeException("tcpPort", "Dwarf15(string, int): tcpPort ahs to be between 1 and 65535!");
             }
-            IPAddress address;
             // Only a literal IPv4 or IPv6 address passes. Host names are rejected here.
-            if (!IPAddress.TryParse(ipAddress, out address))
+            if (!IPAddress.TryParse(ipAddress, out _))
             {
                 throw new ArgumentOutOfRangeException("ipAddress", "Dwarf15(string, int): ipAddress was not a valid IP address!");
             }
@@ -111,13 +110,12 @@ namespace ZensaLix
                 try
                 {
                     answer = local_devicehandle.readAnswer();       //Read feedback
-                    int dummy;
                     if (answer.answerstrings.Count != 1)
                     {
                         throw new InvalidOperationException("Couldn't read serial number of reader");
                     }
                     // Only the first character must be a digit. The full answer line is kept.
-                    if (!int.TryParse(answer.answerstrings[0].Substring(0, 1), out dummy))    //Not all documented readers supported that command, so make it optional
+                    if (!int.TryParse(answer.answerstrings[0].Substring(0, 1), out _))    //Not all documented readers supported that command, so make it optional
                     {
                         throw new InvalidOperationException("Serialnumber of reader wasn't a number");
                     }
@@ -140,13 +138,11 @@ namespace ZensaLix
                 {
                     answer = local_devicehandle.readAnswer();       //Read feedback
 
-                    int dummy;
-
                     if (answer.answerstrings.Count != 1)
                     {
                         throw new InvalidOperationException("Couldn't read serial number of reader");
                     }
-                    if (!int.TryParse(answer.answerstrings[0].Substring(0, 1), out dummy))    //Not all documented readers supported that command, so make it optional
+                    if (!int.TryParse(answer.answerstrings[0].Substring(0, 1), out _))    //Not all documented readers supported that command, so make it optional
                     {
                         throw new InvalidOperationException("hardwareVersion of reader wasn't a number");
                     }
@@ -257,12 +253,11 @@ namespace ZensaLix
                 try
                 {
                     answer = local_devicehandle.readAnswer();       //Read feedback
-                    int dummy;
                     if (answer.answerstrings.Count != 1)
                     {
                         throw new InvalidOperationException("Couldn't read serial number of reader");
                     }
-                    if (!int.TryParse(answer.answerstrings[0].Substring(0, 1), out dummy))    //Not all documented readers supported that command, so make it optional
+                    if (!int.TryParse(answer.answerstrings[0].Substring(0, 1), out _))    //Not all documented readers supported that command, so make it optional
                     {
                         throw new InvalidOperationException("Serialnumber of reader wasn't a number");
                     }
@@ -283,12 +278,11 @@ namespace ZensaLix
                 try
                 {
                     answer = local_devicehandle.readAnswer();       //Read feedback
-                    int dummy;
                     if (answer.answerstrings.Count != 1)
                     {
                         throw new InvalidOperationException("Couldn't read serial number of reader");
                     }
-                    if (!int.TryParse(answer.answerstrings[0].Substring(0, 1), out dummy))    //Not all documented readers supported that command, so make it optional
+                    if (!int.TryParse(answer.answerstrings[0].Substring(0, 1), out _))    //Not all documented readers supported that command, so make it optional
                     {
                         throw new InvalidOperationException("hardwareVersion of reader wasn't a number");
                     }
@@ -401,12 +395,11 @@ namespace ZensaLix
                 try
                 {
                     answer = local_devicehandle.readAnswer();       //Read feedback
-                    int dummy;
                     if (answer.answerstrings.Count != 1)
                     {
                         throw new InvalidOperationException("Couldn't read serial number of reader");
                     }
-                    if (!int.TryParse(answer.answerstrings[0].Substring(0, 1), out dummy))    //Not all documented readers supported that command, so make it optional
+                    if (!int.TryParse(answer.answerstrings[0].Substring(0, 1), out _))    //Not all documented readers supported that command, so make it optional
                     {
                         throw new InvalidOperationException("Serialnumber of reader wasn't a number");
                     }
@@ -427,12 +420,11 @@ namespace ZensaLix
                 try
                 {
                     answer = local_devicehandle.readAnswer();       //Read feedback
-                    int dummy;
                     if (answer.answerstrings.Count != 1)
                     {
                         throw new InvalidOperationException("Couldn't read serial number of reader");
                     }
-                    if (!int.TryParse(answer.answerstrings[0].Substring(0, 1), out dummy))    //Not all documented readers supported that command, so make it optional
+                    if (!int.TryParse(answer.answerstrings[0].Substring(0, 1), out _))    //Not all documented readers supported that command, so make it optional
                     {
                         throw new InvalidOperationException("hardwareVersion of reader wasn't a number");
                     }

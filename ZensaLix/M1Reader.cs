@@ -1117,8 +1117,7 @@ namespace ZensaLix
                     {
                         // Each byte is rebuilt from its high and low hex digits: a high digit 'A'
                         // and low digit '5' give 10*16+5 = 165.
-                        byte result = (byte)((byte.Parse(reading.Substring(2 + (i * 2), 1), NumberStyles.HexNumber) * 16) + byte.Parse(reading.Substring(2 + (i * 2) + 1, 1), NumberStyles.HexNumber));
-                        readBuffer[i] = result;
+                        readBuffer[i] = (byte)((byte.Parse(reading.Substring(2 + (i * 2), 1), NumberStyles.HexNumber) * 16) + byte.Parse(reading.Substring(2 + (i * 2) + 1, 1), NumberStyles.HexNumber));
                     }
                 }
                 else
@@ -1218,7 +1217,7 @@ namespace ZensaLix
                 {
                     // Encoding uses data.Length characters but sizes the buffer by bytes, so
                     // multibyte characters still fit.
-                    int tst = Encoding.UTF8.GetBytes(data, 0, data.Length, blockBytes, 0);
+                    Encoding.UTF8.GetBytes(data, 0, data.Length, blockBytes, 0);
                     hexData = new StringBuilder(blockBytes[0].ToString("X2"));
                     for (i = 1; i < blockBytes.Length; i++)
                     {

@@ -2858,16 +2858,15 @@ namespace ZensaLix
                 {
                     throw new InvalidOperationException("WriteDataOnTag(RfidTag, int, byte[]): Computing block size failed!", e);
                 }
-                byte[] stringInBytes = writeBuffer;
                 StringBuilder builder = new StringBuilder();
                 for (int i = 0; i < numblocks && startBlock + i <= 255; i++)
                 {
                     builder.Remove(0, builder.Length);
                     for (int j = 0; j < _computeBlockSize(tag); j++)
                     {
-                        if (stringInBytes.Length > i * _computeBlockSize(tag) + j)
+                        if (writeBuffer.Length > i * _computeBlockSize(tag) + j)
                         {
-                            builder.Append(stringInBytes[i * _computeBlockSize(tag) + j].ToString("X2"));
+                            builder.Append(writeBuffer[i * _computeBlockSize(tag) + j].ToString("X2"));
                         }
                         else
                         {
@@ -3236,16 +3235,15 @@ namespace ZensaLix
                 {
                     throw new InvalidOperationException("WriteDataOnTag(int, byte[]): Computing block size failed!", e);
                 }
-                byte[] stringInBytes = writeBuffer;
                 StringBuilder builder = new StringBuilder();
                 for (int i = 0; i < numblocks && startBlock + i <= 255; i++)
                 {
                     builder.Remove(0, builder.Length);
                     for (int j = 0; j < 4; j++)
                     {
-                        if (stringInBytes.Length > i * 4 + j)
+                        if (writeBuffer.Length > i * 4 + j)
                         {
-                            builder.Append(stringInBytes[i * 4 + j].ToString("X2"));
+                            builder.Append(writeBuffer[i * 4 + j].ToString("X2"));
                         }
                         else
                         {

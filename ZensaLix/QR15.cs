@@ -43,10 +43,9 @@ namespace ZensaLix
                 throw new ArgumentOutOfRangeException("tcpPort", "QR15(string, int): tcpPort ahs to be between 1 and 65535!");
             }
 
-            IPAddress destinationIP = null;
             // Only the format is checked here. Nothing is sent to the address until the interface
             // is opened below.
-            if (!IPAddress.TryParse(ipAddress, out destinationIP))
+            if (!IPAddress.TryParse(ipAddress, out _))
             {
                 throw new ArgumentOutOfRangeException("ipAddress", "QR15(string, int): ipAddress was not a valid IP address!");
             }

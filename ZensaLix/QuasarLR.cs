@@ -50,8 +50,7 @@ namespace ZensaLix
                 throw new ArgumentOutOfRangeException("tcpPort", "QuasarLR(string, int): tcpPort ahs to be between 1 and 65535!");
             }
 
-            IPAddress destinationIP = null;
-            if (!IPAddress.TryParse(ipAddress, out destinationIP))
+            if (!IPAddress.TryParse(ipAddress, out _))
             {
                 throw new ArgumentOutOfRangeException("ipAddress", "QuasarLR(string, int): ipAddress was not a valid IP address!");
             }
