@@ -61,7 +61,7 @@ namespace ReaderControl2
             foreach (FWVersion v in fu.FWVersionListWeb)
             {
                
-                switch ((ZensaLix.ReaderType)ReaderControl2._Reader.GetReaderType())
+                switch (ReaderControl2._Reader.GetReaderType())
                 {                   
                     case ZensaLix.ReaderType.QuasarLR:
                         if (v.Produktname.ToUpper().StartsWith("QUASARLR"))

@@ -341,11 +341,11 @@ namespace ZensaLix
                     {
                         // The cached byte is only updated after the reader acknowledges the write,
                         // so a failed write leaves the old state in place.
-                        local_currentAntenna = (byte)((((byte)(1 << (byte)(pinNo - 1))) | (local_currentAntenna - 1)) + 1);
+                        local_currentAntenna = (byte)(((1 << (pinNo - 1)) | (local_currentAntenna - 1)) + 1);
                     }
                     else
                     {
-                        local_currentAntenna = (byte)(((~(1 << (byte)(pinNo - 1))) & (local_currentAntenna - 1)) + 1);
+                        local_currentAntenna = (byte)(((~(1 << (pinNo - 1))) & (local_currentAntenna - 1)) + 1);
                     }
                 }
             }
@@ -2245,7 +2245,7 @@ namespace ZensaLix
                 {
                     // Each data byte goes into the low bits and is shifted out LSB first, eight
                     // times, applying the polynomial whenever the bit shifted out was set.
-                    wCrc ^= (ushort)(data[i]);
+                    wCrc ^= data[i];
                     for (int j = 0; j < 8; j++)
                     {
                         if ((wCrc & 0x0001) != 0)

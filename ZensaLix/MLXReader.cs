@@ -614,8 +614,8 @@ namespace ZensaLix
             // Valid antennas run from 1 to 2^pins, so with four output pins the range is 1 to 16;
             // the pin-count-zero check below runs only after this range test, which then rejects
             // every value except 1.
-            if (setting > Math.Round(Math.Pow(2, (double)local_numberOutputPins)) || setting < 1)
-                throw new ArgumentOutOfRangeException("setting", "AntennaSelected(int): Please choose an antenna between 1 and " + Math.Round(Math.Pow(2, (double)local_numberOutputPins)));
+            if (setting > Math.Round(Math.Pow(2, local_numberOutputPins)) || setting < 1)
+                throw new ArgumentOutOfRangeException("setting", "AntennaSelected(int): Please choose an antenna between 1 and " + Math.Round(Math.Pow(2, local_numberOutputPins)));
             if (local_numberOutputPins == 0)
                 return local_currentAntenna;
             if (!local_mutex.WaitOne(50))
