@@ -291,7 +291,7 @@ namespace ZensaLix
         public void SetOutputPinHigh(int pinNo, bool isHigh)
         {
             // sanity checks
-            if ((pinNo > 4) || (pinNo < 1))
+            if ((pinNo > _numberOutputPins) || (pinNo < 1))
             {
                 throw new System.ArgumentOutOfRangeException("pinNo", "The output pin number should be between 1 and 4");
             }
@@ -362,7 +362,7 @@ namespace ZensaLix
         public bool GetInputPinIsHigh(int pinNo)
         {
             // sanity checks
-            if ((pinNo > 4) || (pinNo < 1))
+            if ((pinNo > _numberInputPins) || (pinNo < 1))
             {
                 throw new System.ArgumentOutOfRangeException("pinNo", "The input pin number should be between 1 and 4");
             }

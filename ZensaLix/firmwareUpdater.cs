@@ -635,7 +635,7 @@ namespace ZensaLix
             }
 
             //Write firmware file to flash memory
-            for (int i = 0; i < (_FirmwareFileContents.Length / 140) - 2; i++)
+            for (int i = 0; i < _UpdateSteps - 2; i++)
             {
                 if (FWUpdateProgressEvent != null)
                 {
@@ -643,7 +643,7 @@ namespace ZensaLix
                 }
                 _Reader.send(_FirmwareFileContents.Substring(i * 140, 140));
                 //check, if reader wants to go on (after 100ms)
-                if (i < (_FirmwareFileContents.Length / 140) - 3)
+                if (i < _UpdateSteps - 3)
                 {
                     Thread.Sleep(100);
                     data = _Reader.read();
@@ -680,7 +680,7 @@ namespace ZensaLix
                 throw new InvalidOperationException("Wrong answer to eeprom write activation request: " + data);
             }
             //write second last and last line to eeprom
-            for (int i = (_FirmwareFileContents.Length / 140) - 2; i < (_FirmwareFileContents.Length / 140); i++)
+            for (int i = _UpdateSteps - 2; i < _UpdateSteps; i++)
             {
                 if (FWUpdateProgressEvent != null)
                 {
